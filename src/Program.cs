@@ -1,0 +1,14 @@
+namespace Max2Studio;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // Cleanup failures must not stop the app from starting.
+        try { Updater.CleanupStaleUpdateZips(); } catch { /* best effort */ }
+        Application.Run(new MainForm());
+    }
+}
