@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using System.Text.Json;
 
 namespace Max2Studio;
@@ -178,5 +179,18 @@ public sealed class AppSettings {
         s = s.Trim();
         // A template that ends up empty after cleanup still yields a usable name.
         return s.Length == 0 ? name + "_" + res + "_360" : s;
+    }
+}
+
+/// <summary>string.Replace with a StringComparison, which net48 lacks; used by the filename template.</summary>
+internal static class StringReplaceExtensions {
+    public static string Replace(this string s, string oldValue, string newValue, StringComparison comparison) {
+        var sb = new StringBuilder();
+        int at = 0, i;
+        while ((i = s.IndexOf(oldValue, at, comparison)) >= 0) {
+            sb.Append(s, at, i - at).Append(newValue);
+            at = i + oldValue.Length;
+        }
+        return sb.Append(s, at, s.Length - at).ToString();
     }
 }

@@ -5,6 +5,8 @@ internal static class ApplicationConfiguration {
     public static void Initialize() {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+#if NET // net48 takes its DPI mode from the app manifest
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -62,8 +62,8 @@ public static class ModelStore
             resp.EnsureSuccessStatusCode();
             long? total = resp.Content.Headers.ContentLength;
 
-            await using var net = await resp.Content.ReadAsStreamAsync(ct);
-            await using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 256 * 1024, FileOptions.Asynchronous))
+            using var net = await resp.Content.ReadAsStreamAsync(ct);
+            using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 256 * 1024, FileOptions.Asynchronous))
             {
                 var buffer = new byte[256 * 1024];
                 long done = 0; long lastReport = 0;
@@ -125,8 +125,8 @@ public static class ModelStore
     internal static async Task<string> ComputeSha256Async(string path, CancellationToken ct)
     {
         using var sha = SHA256.Create();
-        await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
-        byte[] hash = await sha.ComputeHashAsync(fs, ct);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
+        byte[] hash = await Task.Run(() => sha.ComputeHash(fs), ct);
         // Lower-case hex; the comparison against the manifest ignores case anyway.
         return Convert.ToHexString(hash).ToLowerInvariant();
     }

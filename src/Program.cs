@@ -6,7 +6,9 @@ internal static class Program
     private static void Main()
     {
         ApplicationConfiguration.Initialize();
+#if NET // net48 takes its DPI mode from the app manifest
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         // Cleanup failures must not stop the app from starting.
         try { Updater.CleanupStaleUpdateZips(); } catch { /* best effort */ }
         Application.Run(new MainForm());
