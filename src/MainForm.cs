@@ -247,7 +247,9 @@ public sealed class MainForm : Form
         var searchPanel = new Panel { Dock = DockStyle.Top, Height = 40, Padding = new Padding(12, 6, 12, 6) };
         var search = new Label { Text = "🔍", AutoSize = true, Location = new Point(14, 10), Tag = "muted" };
         _txtSearch = new TextBox { Location = new Point(36, 6), Width = 240, AccessibleName = "Search queue" };
+#if NET // TextBox.PlaceholderText exists only in .NET Windows Forms
         _txtSearch.PlaceholderText = "Search the queue…";
+#endif
         _txtSearch.TextChanged += (_, _) => RefreshList();
         Tip(_txtSearch, "Filter the queue by filename.");
         _lblWatch = new Label { AutoSize = true, Location = new Point(290, 10), Tag = "muted", Font = new Font("Segoe UI", 9, FontStyle.Italic) };
@@ -372,6 +374,8 @@ public sealed class MainForm : Form
         // The overlay sits above the list; UpdateEmptyOverlay toggles which of the two is visible.
         _emptyOverlay.BringToFront();
         Controls.Add(wrap);
+        // Fill is laid out last, in the room the edge-docked panels leave.
+        wrap.BringToFront();
     }
 
     private void BuildRightPanel()
@@ -384,7 +388,9 @@ public sealed class MainForm : Form
         y = AddGroup(right, "Output folder", y, g =>
         {
             _txtOutput = new TextBox { Width = 196, BorderStyle = BorderStyle.FixedSingle };
+#if NET // TextBox.PlaceholderText exists only in .NET Windows Forms
             _txtOutput.PlaceholderText = "(same folder as each video)";
+#endif
             _txtOutput.AccessibleName = "Output folder";
             Tip(_txtOutput, "Where converted files go. Blank = next to each source file.");
             var btn = MakeButton("…", 40, "Choose the output folder");
@@ -405,7 +411,7 @@ public sealed class MainForm : Form
             Tip(_cmbRecent, "Recently used output folders.");
             // Index 0 is the placeholder entry, so only a real folder string replaces the output
             // box.
-            _cmbRecent.SelectedIndexChanged += (_, _) => { if (_cmbRecent.SelectedItem is string s && s.Length > 0) _txtOutput.Text = s; };
+            _cmbRecent.SelectedIndexChanged += (_, _) => { if (_cmbRecent.SelectedIndex > 0 && _cmbRecent.SelectedItem is string s && s.Length > 0) _txtOutput.Text = s; };
             g.Controls.Add(_cmbRecent);
             var naming = new Label { Text = "Filename: {name}_{res}_360 — change the template in Preferences.", AutoSize = true, Location = new Point(10, 78), Font = new Font("Segoe UI", 8), Tag = "muted" };
             g.Controls.Add(naming);
