@@ -269,22 +269,23 @@ public static class RifeEngine
 
         // Progress spans remaining 0.05/1.0: the byte-stream pump reports 0..1 over output frames.
         var pumpProg = new Progress<double>(v => progress?.Report(0.05 + v * 0.95));
-        await PumpedInterpolateAsync(ffmpeg, decArgs, encArgs, session, w, h, factor,
-            expectedInFrames, expectedOutFrames, dstVideo, pumpProg, log, ct).ConfigureAwait(false);
+        await PumpedInterpolateAsync(ffmpeg, decArgs, encArgs,
+            (inRaw, outRaw) => InterpolateStreamAsync(session, inRaw, outRaw, w, h, factor, pumpProg, expectedInFrames, ct),
+            "Frame interpolation", dstVideo, ct).ConfigureAwait(false);
+        log?.Report($"Interpolated {expectedOutFrames} frames ({factor}x).");
 
         log?.Report("Interpolated video written: " + dstVideo);
     }
 
     /// <summary>
-    /// Wire the two ffmpeg processes: decoder stdout → <see cref="InterpolateStreamAsync"/> →
-    /// encoder stdin, plus both stderrs concurrently. Orchestration detail kept in one place.
+    /// Wire the two ffmpeg processes: decoder stdout → <paramref name="pump"/> (<see cref="InterpolateStreamAsync"/>,
+    /// or RestoreEngine's frame restorer) → encoder stdin, plus both stderrs concurrently.
+    /// Orchestration detail kept in one place.
     /// </summary>
-    static async Task PumpedInterpolateAsync(
+    internal static async Task PumpedInterpolateAsync(
         string ffmpeg, string decArgs, string encArgs,
-        IRifeSession session, int w, int h, int factor,
-        long inFrames, long outFrames,
-        string dstVideo, IProgress<double>? progress,
-        IProgress<string>? log, CancellationToken ct)
+        Func<Stream, Stream, Task> pump, string stage,
+        string dstVideo, CancellationToken ct)
     {
         // Arg values use real double quotes — ProcessStartInfo.Arguments is passed as-is to CreateProcess.
         var decInfo = NewPsi(ffmpeg, decArgs);
@@ -323,8 +324,7 @@ public static class RifeEngine
         {
             try
             {
-                await InterpolateStreamAsync(session, dec.StandardOutput.BaseStream, enc.StandardInput.BaseStream,
-                    w, h, factor, new Progress<double>(v => progress?.Report(v)), inFrames, ct).ConfigureAwait(false);
+                await pump(dec.StandardOutput.BaseStream, enc.StandardInput.BaseStream).ConfigureAwait(false);
             }
             catch (Exception ex) { pumpError = ex; }
             finally { try { enc.StandardInput.Close(); } catch { } }
@@ -346,7 +346,7 @@ public static class RifeEngine
         // cancellation rather than as decoder or encoder failures.
         if (ct.IsCancellationRequested) throw new OperationCanceledException(ct);
         if (pumpError is not null)
-            throw new InvalidOperationException($"Frame interpolation failed: {pumpError.Message}", pumpError);
+            throw new InvalidOperationException($"{stage} failed: {pumpError.Message}", pumpError);
         // Decoder failure is reported before the encoder's, since a dead decoder usually makes the
         // encoder fail too.
         if (dec.ExitCode != 0)
@@ -357,8 +357,6 @@ public static class RifeEngine
             try { if (File.Exists(dstVideo)) File.Delete(dstVideo); } catch { }
             throw new InvalidOperationException($"The video encoder failed (exit {enc.ExitCode}).{Environment.NewLine}{Tail(encErr)}");
         }
-
-        log?.Report($"Interpolated {outFrames} frames ({factor}x).");
     }
 
     static string Tail(Queue<string> q) { lock (q) return string.Join(Environment.NewLine, q); }
@@ -377,5 +375,5 @@ public static class RifeEngine
     /// Embedded double quotes are stripped instead of escaped, so a path containing one is changed
     /// rather than quoted.
     /// </summary>
-    static string Q(string s) => "\"" + s.Replace("\"", "") + "\"";
+    internal static string Q(string s) => "\"" + s.Replace("\"", "") + "\"";
 }
