@@ -20,8 +20,9 @@ namespace Max2Studio;
 /// </summary>
 public static class Updater
 {
-    // manifest.json lives at a stable URL and is updated on every release.
-    private const string ManifestUrl =
+    // manifest.json lives at a stable URL and is updated on every release;
+    // MAX2STUDIO_UPDATE_URL points the check at another feed.
+    private static string ManifestUrl => Environment.GetEnvironmentVariable("MAX2STUDIO_UPDATE_URL") ??
         "https://updates.example/max2studio-updates/main/manifest.json";
 
     /// <summary>Regex that matches the manifest fence in the release body.</summary>
