@@ -42,9 +42,24 @@ public static class NvencDetector
             using var proc = System.Diagnostics.Process.Start(psi)!;
             var stdout = await proc.StandardOutput.ReadToEndAsync(ct);
             await proc.WaitForExitAsync(ct);
-            return ParseEncoders(stdout);
+            var (h264, hevc) = ParseEncoders(stdout);
+            // A listed encoder can still lack the GPU and driver behind it, so each is tried on one frame.
+            return (h264 && await EncodesAsync(ffmpeg, "h264_nvenc", ct), hevc && await EncodesAsync(ffmpeg, "hevc_nvenc", ct));
         }
         catch { return (false, false); }
+    }
+
+    private static async Task<bool> EncodesAsync(string ffmpeg, string encoder, CancellationToken ct)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo(ffmpeg,
+            $"-hide_banner -v error -f lavfi -i color=s=256x256 -frames:v 1 -c:v {encoder} -f null -")
+        {
+            RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true,
+        };
+        using var proc = System.Diagnostics.Process.Start(psi)!;
+        await proc.StandardError.ReadToEndAsync(ct);
+        await proc.WaitForExitAsync(ct);
+        return proc.ExitCode == 0;
     }
 
     /// <summary>Resolves the encoder mode to a concrete choice, throwing if NVENC was
