@@ -157,9 +157,9 @@ public static class Converter
         if (opt.SceneSplit && !flat && opt.ChaptersSec.Count > 1)
         {
             // The segmenter takes whole seconds. Cuts at 2 s or earlier are dropped so that a tiny
-            // first part is not produced.
+            // first part is not produced. It can only cut on a keyframe, so one is forced at each cut.
             string times = string.Join(",", opt.ChaptersSec.Where(t => t > 2).Select(t => ((int)t).ToString()));
-            sb.Append($"-f segment -segment_times {times} -reset_timestamps 1 -segment_format_options movflags=+faststart ");
+            sb.Append($"-force_key_frames {times} -f segment -segment_times {times} -reset_timestamps 1 -segment_format_options movflags=+faststart ");
             // %03d is expanded by ffmpeg into part numbers, giving names like clip_part000.mp4.
             outForSegment = InsertBeforeExtension(output, "_part%03d");
         }

@@ -1718,7 +1718,7 @@ public sealed class MainForm : Form
 
             q.Elapsed = fileTimer.Elapsed;
             q.Fraction = 1; q.Status = "Done ✓" + (string.IsNullOrEmpty(seamNote) ? "" : seamNote); tally((true, false));
-            Log($"Saved → {q.Output} ({new FileInfo(q.Output).Length / 1048576.0:F0} MB, {q.Elapsed:hh\\:mm\\:ss}){seamNote}");
+            Log($"Saved → {q.Output} ({(File.Exists(q.Output) ? new FileInfo(q.Output).Length : 0) / 1048576.0:F0} MB, {q.Elapsed:hh\\:mm\\:ss}){seamNote}");
             } // end else (not skipped)
             }
             catch (OperationCanceledException) { q.Status = "Cancelled"; throw; }
