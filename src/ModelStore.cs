@@ -38,10 +38,11 @@ public static class ModelStore
             return target;
         }
 
-        // The fresh download is verified strictly, so a mismatch here throws rather than looping
-        // back to download again.
+        // The fresh download is verified strictly, so a mismatch here removes the file and throws
+        // rather than looping back to download again.
         await DownloadAsync(entry, target, progress, ct);
-        await VerifySha256Async(entry, target, ct);
+        try { await VerifySha256Async(entry, target, ct); }
+        catch { try { File.Delete(target); } catch { /* best effort */ } throw; }
         return target;
     }
 
@@ -108,7 +109,7 @@ public static class ModelStore
         if (!actual.Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException(
                 $"The AI model '{entry.File}' failed its integrity check (checksum mismatch). " +
-                "Delete the file and let Max2Studio download it again.");
+                "The file was removed; try again to download it anew.");
     }
 
     /// <summary>
