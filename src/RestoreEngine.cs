@@ -29,15 +29,25 @@ public static class RestoreEngine
         var dlProg = new Progress<double>(v => progress?.Report(v * 0.05));
         string modelPath = await ModelStore.EnsureAsync(modelDir, entry, dlProg, ct).ConfigureAwait(false);
 
+        using IRestoreSession session = new OnnxRestoreSession(modelPath, scale, 128);
+        log?.Report($"{entry.Name} model ready — running on {session.ProviderName}.");
+        await RestoreClipAsync(session, ffmpeg, src, dst, probe, progress, ct).ConfigureAwait(false);
+        log?.Report("Restored video written: " + dst);
+    }
+
+    /// <summary>
+    /// Decoder stdout → <paramref name="session"/> frame by frame (a 4x result is scaled back to
+    /// the source size) → encoder stdin; progress runs 0.05..1 over the frames.
+    /// </summary>
+    internal static async Task RestoreClipAsync(IRestoreSession session, string ffmpeg, string src, string dst,
+        ProbeInfo probe, IProgress<double>? progress, CancellationToken ct)
+    {
         // The source here is the converted file, so its size is read again; the original probe
         // only stands in for a missing frame rate.
         ProbeInfo info = await Converter.ProbeAsync(ffmpeg, src, ct).ConfigureAwait(false);
         int w = info.Width, h = info.Height;
         double fps = info.Fps > 0 ? info.Fps : probe.Fps > 0 ? probe.Fps : 30;
         long expectedFrames = Math.Max(1, (long)Math.Round(info.Duration.TotalSeconds * fps));
-
-        using IRestoreSession session = new OnnxRestoreSession(modelPath, scale, 128);
-        log?.Report($"{entry.Name} model ready — restoring {w}x{h} on {session.ProviderName}.");
 
         string decArgs = "-hide_banner -i " + RifeEngine.Q(src) + " -map 0:v:0 -f rawvideo -pix_fmt rgb24 -";
         string encArgs = "-hide_banner -y -f rawvideo -pix_fmt rgb24 -s " + w + "x" + h +
@@ -58,10 +68,8 @@ public static class RestoreEngine
             await outRaw.FlushAsync(ct).ConfigureAwait(false);
         }
 
-        await RifeEngine.PumpedInterpolateAsync(ffmpeg, decArgs, encArgs, Pump, $"AI restoration ({entry.Name})", dst, ct)
-            .ConfigureAwait(false);
+        await RifeEngine.PumpedInterpolateAsync(ffmpeg, decArgs, encArgs, Pump, "AI restoration", dst, ct).ConfigureAwait(false);
         progress?.Report(1.0);
-        log?.Report("Restored video written: " + dst);
     }
 
     /// <summary>Area-average an rgb24 frame of (w·scale)×(h·scale) back down to w×h.</summary>
