@@ -3,7 +3,7 @@
 # can't be had here. It fills a folder with:
 #   ffmpeg-release-essentials.zip  an engine zip whose ffmpeg is a wrapper around Debian's /usr/bin/ffmpeg
 #   manifest.json                  an update manifest (version $FEED_VERSION, default 1.2.0) with notes
-#   Max2Studio-v<version>.zip      the update zip it names (the files of $FEED_APP_DIR when set)
+#   Max2Studio-v<version>.zip      the update zip it names
 # and serves it with python3's http.server on 127.0.0.1:$FEED_PORT (default 8765).
 # With a command after it, it exports MAX2STUDIO_ENGINE_URL and MAX2STUDIO_UPDATE_URL, runs the
 # command while the feed serves, then stops the feed:  bash stubs/feed.sh xvfb-run -a mono ...
@@ -18,7 +18,6 @@ printf '#!/bin/sh\nexec /usr/bin/ffmpeg "$@"\n' > "$root/engine/ffmpeg-debian-bu
 chmod +x "$root/engine/ffmpeg-debian-build/bin/ffmpeg"
 (cd "$root/engine" && python3 -m zipfile -c ../ffmpeg-release-essentials.zip ffmpeg-debian-build)
 
-if [ -n "${FEED_APP_DIR:-}" ]; then cp -r "$FEED_APP_DIR"/. "$root/app/"; fi
 echo "Max2Studio $version" > "$root/app/VERSION.txt"
 (cd "$root/app" && python3 -m zipfile -c "../Max2Studio-v$version.zip" .)
 cat > "$root/manifest.json" <<JSON
