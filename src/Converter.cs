@@ -95,7 +95,8 @@ public static class Converter
             // after the main -i. The chapters index below depends on this order.
             nadirInputIndex = 1;
             // Looping the still at the source frame rate gives the overlay a frame for every video
-            // frame, so the image stays visible for the whole clip.
+            // frame, so the image stays visible for the whole clip; the loop never ends, so the
+            // overlays end with the video (shortest=1).
             sb.Append($"-loop 1 -framerate {probe.Fps.ToString("0.###", CultureInfo.InvariantCulture)} -i {Q(opt.NadirImagePath!)} ");
         }
 
@@ -140,7 +141,10 @@ public static class Converter
         }
         else if (usedFormat == InputFormat.DualFisheye)
         {
-            sb.Append($"-filter_complex {Q(BuildDualFisheyeChain(opt, nadirInputIndex))} -map {Q("[vout]")} ");
+            string chain = BuildDualFisheyeChain(opt, nadirInputIndex);
+            // Only two eye streams are stacked; a single-stream file holds both eyes in its one frame.
+            if (probe.VideoStreams < 2) chain = chain.Replace("[0:v:0][0:v:1]vstack=inputs=2,", "[0:v:0]");
+            sb.Append($"-filter_complex {Q(chain)} -map {Q("[vout]")} ");
         }
         else // already-equirect passthrough
         {
@@ -253,7 +257,7 @@ public static class Converter
         return $"[0:v:0]{baseChain}[base];" +
                $"[{nadirIdx}:v]scale=iw*0.5:-1,format=rgba," +
                $"colorchannelmixer=aa=0.95[nadir];" +
-               $"[base][nadir]overlay=(W-w)/2:H-h-20[vout]";
+               $"[base][nadir]overlay=(W-w)/2:H-h-20:shortest=1[vout]";
     }
 
     private static ConvertOptions CloneForNadir(ConvertOptions opt) => new()
@@ -279,7 +283,7 @@ public static class Converter
         return $"[0:v:0]{baseChain}[base];" +
                $"[{nadirIdx}:v]scale=iw*0.5:-1,format=rgba," +
                $"colorchannelmixer=aa=0.95[nadir];" +
-               $"[base][nadir]overlay=(W-w)/2:H-h-20[vout]";
+               $"[base][nadir]overlay=(W-w)/2:H-h-20:shortest=1[vout]";
     }
 
     private static string BuildDualFisheyeChain(ConvertOptions opt, int nadirIdx)
@@ -312,7 +316,7 @@ public static class Converter
             // Here the chain output is labelled [base] so the image overlay can be joined to it.
             // The input index must match the one added in BuildArguments.
             return chain + $"[base];[{nadirIdx}:v]scale=iw*0.5:-1,format=rgba,colorchannelmixer=aa=0.95[nadir];" +
-                   $"[base][nadir]overlay=(W-w)/2:H-h-20[vout]";
+                   $"[base][nadir]overlay=(W-w)/2:H-h-20:shortest=1[vout]";
         }
         return chain + "[vout]";
     }
@@ -572,10 +576,10 @@ public static class Converter
             // gives 15 s per part.
             double segLen = probe.Duration.TotalSeconds / yaws.Count;
             string pre = probe.DetectedFormat == InputFormat.Eac360 ? "v360=eac:e:interp=cubic,"
-                       : probe.DetectedFormat == InputFormat.DualFisheye ? "[0:v:0][0:v:1]vstack=inputs=2,v360=dfisheye:e:ih_fov=190:iv_fov=190:interp=cubic,"
+                       : probe.DetectedFormat == InputFormat.DualFisheye ? "[0:v:0]v360=dfisheye:e:ih_fov=190:iv_fov=190:interp=cubic,"
                        : "";
-            // Dual fisheye needs two input streams, so it must go through -filter_complex with a
-            // labelled output. The other formats can use -vf.
+            // Detected dual fisheye is a single stream holding both eyes. It goes through
+            // -filter_complex with a labelled output; the other formats can use -vf.
             bool complex = pre.StartsWith("[");
 
             for (int i = 0; i < yaws.Count; i++)

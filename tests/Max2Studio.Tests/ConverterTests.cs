@@ -22,7 +22,13 @@ public class ConverterTests
         Assert.Equal((InputFormat.Eac360, 2, 1, 768, 512, 25.0), (eac.DetectedFormat, eac.VideoStreams, eac.AudioStreams, eac.Width, eac.Height, eac.Fps));
         Assert.InRange(eac.Duration.TotalSeconds, 1.9, 2.1);
         string single = Media.Clip("single.360", "-f lavfi -i testsrc2=size=512x256:rate=25", 1, "-c:v libx264 -preset ultrafast");
-        Assert.Equal(InputFormat.DualFisheye, (await Converter.ProbeAsync(Media.Ffmpeg, single, CancellationToken.None)).DetectedFormat);
+        var fisheye = await Converter.ProbeAsync(Media.Ffmpeg, single, CancellationToken.None);
+        Assert.Equal(InputFormat.DualFisheye, fisheye.DetectedFormat);
+        // both eyes in one stream: the reprojection runs on it alone
+        string fisheyeOut = Path.Combine(Media.NewDir("fisheye"), "f.mp4");
+        await Converter.ConvertAsync(single, fisheyeOut, fisheye, Opts(o => { o.OutWidth = 512; o.OutHeight = 256; }),
+            new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), CancellationToken.None);
+        Assert.Contains("width=512\nheight=256", Media.Ffprobe(fisheyeOut, "stream=width,height"));
         Assert.Equal(InputFormat.EquirectPassthrough, (await Converter.ProbeAsync(Media.Ffmpeg, Media.Equirect, CancellationToken.None)).DetectedFormat);
         string audioOnly = Media.Clip("audio.mp4", "-f lavfi -i sine", 1, "-c:a aac");
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => Converter.ProbeAsync(Media.Ffmpeg, audioOnly, CancellationToken.None));
@@ -57,19 +63,23 @@ public class ConverterTests
     }
 
     [Fact]
-    public async Task OptionsReachTheOutput_TrimNadirContainerAudio()
+    public async Task OptionsReachTheOutput_TrimNadirImageContainerAudio()
     {
         string dir = Media.NewDir("options");
+        string logo = Path.Combine(dir, "logo.png");
+        Media.Run(Media.Ffmpeg, $"-v error -f lavfi -i color=white:s=200x100 -frames:v 1 \"{logo}\"");
         var probe = await Converter.ProbeAsync(Media.Ffmpeg, Media.Equirect, CancellationToken.None);
         var opts = Opts(o =>
         {
             o.OutWidth = 1024; o.OutHeight = 512; o.TrimStartSec = 0.5; o.TrimEndSec = 1.5; o.YawDeg = 90;
-            o.NadirPatch = true; o.Container = "mkv"; o.AudioMode = "loudnorm"; o.CustomFilter = "eq=saturation=1.2";
+            o.NadirPatch = true; o.NadirImagePath = logo; o.Container = "mkv"; o.AudioMode = "loudnorm"; o.CustomFilter = "eq=saturation=1.2";
             o.OutputDir = dir; o.FilenameTemplate = "{NAME}-{Res}";
         });
         string output = Converter.BuildOutputPath(opts, Media.Equirect);
         Assert.Equal(Path.Combine(dir, "equirect-512p.mkv"), output);
-        await Converter.ConvertAsync(Media.Equirect, output, probe, opts, new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), CancellationToken.None);
+        // the looped nadir image must not keep the encode running past the video
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await Converter.ConvertAsync(Media.Equirect, output, probe, opts, new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), limit.Token);
 
         string fmt = Media.Ffprobe(output, "format=format_name,duration");
         Assert.Contains("format_name=matroska", fmt);
@@ -91,7 +101,7 @@ public class ConverterTests
 
     [Theory]
     [InlineData(InputFormat.Eac360, "-vf \"v360=eac:e:yaw=0:pitch=0:roll=0:interp=cubic,scale=3840:1920:flags=lanczos,format=yuv420p\" -map 0:v:0")]
-    [InlineData(InputFormat.DualFisheye, "-filter_complex \"[0:v:0][0:v:1]vstack=inputs=2,v360=dfisheye:e:ih_fov=190:iv_fov=190:")]
+    [InlineData(InputFormat.DualFisheye, "-filter_complex \"[0:v:0]v360=dfisheye:e:ih_fov=190:iv_fov=190:")]
     [InlineData(InputFormat.EquirectPassthrough, "-vf \"scale=3840:1920:flags=lanczos,format=yuv420p\" -map 0:v:0")]
     public void EachFormatGetsItsReprojection(InputFormat format, string expected) =>
         Assert.Contains(expected, Args(Opts(o => o.Format = format)));
