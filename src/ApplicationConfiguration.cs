@@ -5,7 +5,7 @@ internal static class ApplicationConfiguration {
     public static void Initialize() {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-#if NET // net48 takes its DPI mode from the app manifest
+#if NET // SetHighDpiMode is .NET-only; net48 reads DPI awareness from an app manifest
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
 #endif
     }

@@ -6,7 +6,7 @@ internal static class Program
     private static void Main()
     {
         ApplicationConfiguration.Initialize();
-#if NET // net48 takes its DPI mode from the app manifest
+#if NET // SetHighDpiMode is .NET-only; net48 reads DPI awareness from an app manifest
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
 #endif
         // Cleanup failures must not stop the app from starting.
