@@ -29,26 +29,25 @@ public static class SphericalMetadata
     public static void InjectXmp(string path)
     {
         if (Path.GetExtension(path).Equals(".mkv", StringComparison.OrdinalIgnoreCase)) return;
-        long moovPos = -1;
+        long moovPos = -1, moovSize = 0;
         byte[] moov;
         using (var fs = File.OpenRead(path))
         {
-            var hdr = new byte[16];
+            var hdr = new byte[8];
             for (long pos = 0; pos + 8 <= fs.Length;)
             {
                 fs.Position = pos;
                 ReadExactly(fs, hdr, 8);
                 long size = BE32(hdr, 0);
+                string type = Encoding.ASCII.GetString(hdr, 4, 4);
                 if (size == 1) { ReadExactly(fs, hdr, 8); size = (long)BE64(hdr, 0); }
                 else if (size == 0) size = fs.Length - pos;
                 if (size < 8) return;
-                if (Encoding.ASCII.GetString(hdr, 4, 4) == "moov") { moovPos = pos; break; }
+                if (type == "moov") { moovPos = pos; moovSize = size; break; }
                 pos += size;
             }
             if (moovPos < 0) return;
-            fs.Position = moovPos;
-            ReadExactly(fs, hdr, 4);
-            moov = new byte[BE32(hdr, 0)];
+            moov = new byte[moovSize];
             fs.Position = moovPos;
             ReadExactly(fs, moov, moov.Length);
         }
