@@ -1141,8 +1141,12 @@ public sealed class MainForm : Form
     {
         if (q.Probe == null)
         {
+            // The row shows what it showed before once the probe ends, so a Queued file stays
+            // Queued for CONVERT.
+            string was = q.Status;
             q.Status = "Probing…"; UpdateRow(q);
-            q.Probe = await Converter.ProbeAsync(ffmpeg, q.Input, ct);
+            try { q.Probe = await Converter.ProbeAsync(ffmpeg, q.Input, ct); }
+            finally { q.Status = was; }
             UpdateRow(q);
         }
     }
@@ -1613,13 +1617,14 @@ public sealed class MainForm : Form
         System.Collections.Generic.List<BatchOps.ReportRow> reportRows, object reportLock,
         Action<(bool ok, bool skip)> tally, Action<long> addBytes)
     {
-        // Pause is checked before taking a slot, so pausing lets running files finish but holds
-        // the rest.
-        await Task.Run(() => _pauseEvent.Wait(ct), ct);
+        // Slots are taken in list order, and pause is checked once a slot is held, so pausing
+        // lets running files finish but holds the rest.
         await sem.WaitAsync(ct);
         var fileTimer = Stopwatch.StartNew();
         try
         {
+            await Task.Run(() => _pauseEvent.Wait(ct), ct);
+            fileTimer.Restart();
             ct.ThrowIfCancellationRequested();
             q.Timer.Restart();
             q.Status = "Probing…"; UpdateRow(q);
