@@ -530,6 +530,12 @@ public static class Converter
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
             PendingTempFiles.Clear();
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled encode is removed too, once ffmpeg has let go of it.
+            try { proc.WaitForExit(5000); if (File.Exists(output)) File.Delete(output); } catch { }
+            throw;
+        }
         finally
         {
             proc.Dispose();
@@ -664,13 +670,14 @@ public static class Converter
 
     // ---------------------------------------------------------------- output naming
     /// <summary>
-    /// Builds a unique output path using the configurable filename template.
+    /// Builds the output path from the configurable filename template; with
+    /// <paramref name="unique"/> it steps on to a free name.
     /// </summary>
-    public static string BuildOutputPath(ConvertOptions opt, string input)
+    public static string BuildOutputPath(ConvertOptions opt, string input, double fps, bool unique = true)
     {
         string codecSlug = opt.Codec == VideoCodec.H265 ? "hevc" : "h264";
         string stem = AppSettings.RenderFilenameTemplate(opt.FilenameTemplate, input, opt.OutWidth, opt.OutHeight,
-            codecSlug, 0);
+            codecSlug, fps);
         // Any reframe mode other than off gives flat output, so the name is marked _flat.
         if (opt.ReframeMode != "off") stem += "_flat";
         string ext = opt.Container == "mkv" ? ".mkv" : opt.Container == "mov" ? ".mov" : ".mp4";
@@ -678,7 +685,7 @@ public static class Converter
         int n = 2;
         // Counting starts at 2, giving names like "name (2).mp4", until a free name is found. The
         // file is not created here, so another writer could take the name first.
-        while (File.Exists(path))
+        while (unique && File.Exists(path))
         {
             string dir = opt.OutputDir;
             path = Path.Combine(dir, $"{stem} ({n++}){ext}");

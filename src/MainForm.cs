@@ -1638,7 +1638,9 @@ public sealed class MainForm : Form
             if (q.Analysis == null && (s.AiAutoTrim || s.AiSceneChapters || s.AiSceneSplit || s.AiHorizonLevel || s.AiAutoWhiteBalance || s.AiAutoExposure))
             {
                 q.Status = "AI analyzing…"; UpdateRow(q);
-                var aprog = new Progress<double>(v => { q.Fraction = v * 0.05; q.Status = $"AI analyzing…  {v:P0}"; UpdateRow(q); });
+                // Reports are posted, so one that lands after the analysis has ended is dropped
+                // rather than covering the status that followed it (such as Skipped).
+                var aprog = new Progress<double>(v => { if (q.Analysis != null) return; q.Fraction = v * 0.05; q.Status = $"AI analyzing…  {v:P0}"; UpdateRow(q); });
                 q.Analysis = await FrameAnalysis.AnalyzeAsync(ffmpeg, q.Input, q.Probe!.Duration.TotalSeconds, aprog, ct);
                 Log($"AI: {Path.GetFileName(q.Input)} — {q.Analysis.TagsLine}");
             }
@@ -1647,7 +1649,8 @@ public sealed class MainForm : Form
             opts.RnnoiseModelPath = rnnoisePath;
             if (string.IsNullOrEmpty(opts.OutputDir)) opts.OutputDir = Path.GetDirectoryName(q.Input)!;
             Directory.CreateDirectory(opts.OutputDir);
-            q.Output = Converter.BuildOutputPath(opts, q.Input);
+            // With skip on, the template's own name is kept, so an earlier output is found.
+            q.Output = Converter.BuildOutputPath(opts, q.Input, q.Probe!.Fps, unique: !s.SkipIfExists);
             // A skipped file counts as complete for progress and is tallied as skipped.
             if (s.SkipIfExists && File.Exists(q.Output)) { q.Status = "Skipped (exists)"; q.Fraction = 1; tally((false, true)); Log($"Skipped (already exists): {Path.GetFileName(q.Output)}"); }
             else

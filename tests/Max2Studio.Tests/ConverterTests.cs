@@ -51,15 +51,17 @@ public class ConverterTests
     }
 
     [Fact]
-    public async Task CancellingAConversionStopsTheEngine()
+    public async Task CancellingAConversionStopsTheEngineAndLeavesNoOutput()
     {
         using var cts = new CancellationTokenSource();
+        string dir = Media.NewDir("cancel");
         var probe = await Converter.ProbeAsync(Media.Ffmpeg, Media.Equirect, CancellationToken.None);
         var opts = Opts(o => { o.OutWidth = 7680; o.OutHeight = 3840; o.Preset = "slow"; });
-        var run = Converter.ConvertAsync(Media.Equirect, Path.Combine(Media.NewDir("cancel"), "c.mp4"), probe, opts,
+        var run = Converter.ConvertAsync(Media.Equirect, Path.Combine(dir, "c.mp4"), probe, opts,
             new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), cts.Token);
         cts.CancelAfter(1500);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        Assert.Empty(Directory.GetFiles(dir));
     }
 
     [Fact]
@@ -73,10 +75,10 @@ public class ConverterTests
         {
             o.OutWidth = 1024; o.OutHeight = 512; o.TrimStartSec = 0.5; o.TrimEndSec = 1.5; o.YawDeg = 90;
             o.NadirPatch = true; o.NadirImagePath = logo; o.Container = "mkv"; o.AudioMode = "loudnorm"; o.CustomFilter = "eq=saturation=1.2";
-            o.OutputDir = dir; o.FilenameTemplate = "{NAME}-{Res}";
+            o.OutputDir = dir; o.FilenameTemplate = "{NAME}-{Res}_{fps}fps";
         });
-        string output = Converter.BuildOutputPath(opts, Media.Equirect);
-        Assert.Equal(Path.Combine(dir, "equirect-512p.mkv"), output);
+        string output = Converter.BuildOutputPath(opts, Media.Equirect, probe.Fps);
+        Assert.Equal(Path.Combine(dir, "equirect-512p_25fps.mkv"), output);
         // the looped nadir image must not keep the encode running past the video
         using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         await Converter.ConvertAsync(Media.Equirect, output, probe, opts, new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), limit.Token);
@@ -84,7 +86,7 @@ public class ConverterTests
         string fmt = Media.Ffprobe(output, "format=format_name,duration");
         Assert.Contains("format_name=matroska", fmt);
         Assert.InRange(double.Parse(fmt.Split('\n').First(l => l.StartsWith("duration=")).Substring(9), System.Globalization.CultureInfo.InvariantCulture), 0.9, 1.2);
-        Assert.Equal(Path.Combine(dir, "equirect-512p (2).mkv"), Converter.BuildOutputPath(opts, Media.Equirect));
+        Assert.Equal(Path.Combine(dir, "equirect-512p_25fps (2).mkv"), Converter.BuildOutputPath(opts, Media.Equirect, probe.Fps));
     }
 
     [Fact]
