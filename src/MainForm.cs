@@ -303,6 +303,9 @@ public sealed class MainForm : Form
         };
         btnRow.Controls.Add(_btnCancel);
         btnRow.Controls.Add(_btnConvert);
+        // In a narrow row the status label and the left-hand buttons reach under these two, so
+        // they are kept in front.
+        _btnCancel.BringToFront(); _btnConvert.BringToFront();
 
         bottom.Controls.Add(btnRow);
         bottom.Controls.Add(_progressTotal);

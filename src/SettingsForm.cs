@@ -42,6 +42,8 @@ public sealed class SettingsForm : Form {
             Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Location = new Point(518, 486), Cursor = Cursors.Hand };
         ok.Click += (_, _) => WriteBack();
         Controls.Add(ok); Controls.Add(cancel); AcceptButton = ok; CancelButton = cancel;
+        // The buttons go in front of the tab control, which fills the whole form.
+        ok.BringToFront(); cancel.BringToFront();
         // The theme is applied last so that every control added above, including the tab pages and
         // buttons, gets styled.
         Themes.Apply(this, t);
