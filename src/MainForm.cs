@@ -1117,6 +1117,7 @@ public sealed class MainForm : Form
         _cmbFormat.SelectedIndex = Math.Clamp(p.FormatIndex, 0, 3);
         _cmbAudio.SelectedIndex = p.AudioMode == "strip" ? 1 : p.AudioMode == "loudnorm" ? 2 : p.AudioMode == "boost" ? 3 : p.AudioMode == "voiceclean" ? 4 : 0;
         _chkMetadata.Checked = p.InjectMetadata;
+        _settings.Container = p.Container;
         _chkAiDenoise.Checked = p.AiDenoise;
         _chkAiDetail.Checked = p.AiDetail;
         _cmbAiInterp.SelectedIndex = Math.Clamp(p.AiInterpIndex, 0, 2);
@@ -1812,12 +1813,15 @@ public sealed class MainForm : Form
     {
         SaveControlsToSettings();
         using var dlg = new SettingsForm(_settings, _theme, CaptureCurrentPreset);
-        if (dlg.ShowDialog(this) == DialogResult.OK)
+        var result = dlg.ShowDialog(this);
+        // Presets are added and deleted in the dialog straight away, so the list follows it even
+        // after Cancel.
+        RefreshPresetProfiles();
+        if (result == DialogResult.OK)
         {
             _settings.Save();
             LoadSettingsToControls();
             ApplyTheme();
-            RefreshPresetProfiles();
             StartWatchFolder();
             UpdateWatchLabel();
             Log("Preferences saved.");
