@@ -144,24 +144,30 @@ public static class BatchOps
     }
 
     /// <summary>
-    /// Re-probes a finished output: it exists and is not empty, has a video stream of the
-    /// expected size, and lasts about as long as the source.
+    /// Re-probes the files a conversion wrote (one, or a scene split's parts): each exists and is
+    /// not empty and has a video stream of the expected size, and together they last about as
+    /// long as was asked for.
     /// </summary>
-    public static async Task<VerifyResult> VerifyOutputAsync(string ffmpeg, string output, TimeSpan sourceDuration,
+    public static async Task<VerifyResult> VerifyOutputAsync(string ffmpeg, IReadOnlyList<string> outputs, TimeSpan expected,
         int outW, int outH, CancellationToken ct)
     {
-        if (!File.Exists(output)) return new VerifyResult(false, "output file missing");
-        if (new FileInfo(output).Length == 0) return new VerifyResult(false, "output file is empty");
-        ProbeInfo p;
-        try { p = await Converter.ProbeAsync(ffmpeg, output, ct); }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex) { return new VerifyResult(false, ex.Message.Split('\n')[0]); }
         var notes = new List<string>();
-        if (p.Width != outW || p.Height != outH) notes.Add($"size {p.Width}×{p.Height}, expected {outW}×{outH}");
-        double diff = Math.Abs(p.Duration.TotalSeconds - sourceDuration.TotalSeconds);
-        if (diff > Math.Max(1.5, sourceDuration.TotalSeconds * 0.02))
-            notes.Add($"duration {p.Duration:hh\\:mm\\:ss}, source {sourceDuration:hh\\:mm\\:ss}");
-        return new VerifyResult(notes.Count == 0, string.Join("; ", notes));
+        var total = TimeSpan.Zero;
+        foreach (var output in outputs)
+        {
+            if (!File.Exists(output)) return new VerifyResult(false, "output file missing");
+            if (new FileInfo(output).Length == 0) return new VerifyResult(false, "output file is empty");
+            ProbeInfo p;
+            try { p = await Converter.ProbeAsync(ffmpeg, output, ct); }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex) { return new VerifyResult(false, ex.Message.Split('\n')[0]); }
+            if (p.Width != outW || p.Height != outH) notes.Add($"size {p.Width}×{p.Height}, expected {outW}×{outH}");
+            total += p.Duration;
+        }
+        double diff = Math.Abs(total.TotalSeconds - expected.TotalSeconds);
+        if (diff > Math.Max(1.5, expected.TotalSeconds * 0.02))
+            notes.Add($"duration {total:hh\\:mm\\:ss}, expected {expected:hh\\:mm\\:ss}");
+        return new VerifyResult(notes.Count == 0, string.Join("; ", notes.Distinct()));
     }
 
     private static readonly string[] Header = { "File", "Format", "Duration", "Settings", "Size", "Elapsed", "Status", "Error" };

@@ -100,13 +100,17 @@ public static class Converter
             sb.Append($"-loop 1 -framerate {probe.Fps.ToString("0.###", CultureInfo.InvariantCulture)} -i {Q(opt.NadirImagePath!)} ");
         }
 
+        // Scene cuts are source times; a trim start moves them onto the output's timeline.
+        double cutShift = opt.TrimStartSec > 0.05 ? opt.TrimStartSec : 0;
+        var cuts = opt.ChaptersSec.Select(t => t - cutShift).ToList();
+
         // chapters metadata as an extra input
         string? chaptersFile = null;
         // Chapters are only embedded in a single spherical output. When scenes are split into
         // separate files, the same cut list drives the segmenter instead.
         if (opt.ChaptersSec.Count > 0 && !flat && !opt.SceneSplit)
         {
-            chaptersFile = WriteChaptersFile(opt.ChaptersSec, probe.Duration);
+            chaptersFile = WriteChaptersFile(cuts, TimeSpan.FromSeconds(OutputSeconds(opt, probe.Duration)));
             // The chapters file is the next input after the video and the optional nadir image, so
             // its index is 2 when the image takes index 1 and 1 otherwise. -map_chapters must
             // point at that same index.
@@ -118,12 +122,14 @@ public static class Converter
 
         if (flat)
         {
-            // perspective from the original sphere (camera reframing), 16:9 from the middle view
+            // perspective from the original sphere (camera reframing), 16:9 from the middle view,
+            // read in the source's own projection
+            string from = usedFormat == InputFormat.Eac360 ? "eac:flat" : usedFormat == InputFormat.DualFisheye ? "dfisheye:flat:ih_fov=190:iv_fov=190" : "e:flat";
             double gYaw = (opt.FlatYawStart + opt.FlatYawEnd) / 2.0;
             // Flat output is always 1920x1080 with a 110° by 62° field of view, and uses one fixed
             // yaw midway between the start and end yaws. It never pans between them.
             int w = 1920, h = 1080;
-            string chain = $"v360=e:flat:yaw={gYaw.ToString("0.##", CultureInfo.InvariantCulture)}:h_fov=110:v_fov=62:w={w}:h={h},format=yuv420p";
+            string chain = $"v360={from}:yaw={gYaw.ToString("0.##", CultureInfo.InvariantCulture)}:h_fov=110:v_fov=62:w={w}:h={h},format=yuv420p";
             sb.Append($"-vf {Q(chain)} ");
             sb.Append("-map 0:v:0 ");
         }
@@ -162,8 +168,10 @@ public static class Converter
         {
             // The segmenter takes whole seconds. Cuts at 2 s or earlier are dropped so that a tiny
             // first part is not produced. It can only cut on a keyframe, so one is forced at each cut.
-            string times = string.Join(",", opt.ChaptersSec.Where(t => t > 2).Select(t => ((int)t).ToString()));
-            sb.Append($"-force_key_frames {times} -f segment -segment_times {times} -reset_timestamps 1 -segment_format_options movflags=+faststart ");
+            string times = string.Join(",", cuts.Where(t => t > 2).Select(t => ((int)t).ToString()));
+            sb.Append($"-force_key_frames {times} -f segment -segment_times {times} -reset_timestamps 1 ");
+            // movflags belong to the MP4/MOV muxers only; MKV refuses them.
+            if (opt.Container is "mp4" or "mov") sb.Append("-segment_format_options movflags=+faststart ");
             // %03d is expanded by ffmpeg into part numbers, giving names like clip_part000.mp4.
             outForSegment = InsertBeforeExtension(output, "_part%03d");
         }
@@ -178,6 +186,19 @@ public static class Converter
         // remember chapter file to clean up after
         if (chaptersFile != null) PendingTempFiles.Add(chaptersFile);
         return sb.ToString();
+    }
+
+    /// <summary>
+    /// Length of the output in seconds: the source less the trim, as BuildArguments applies it.
+    /// AI Director renders the whole clip.
+    /// </summary>
+    public static double OutputSeconds(ConvertOptions opt, TimeSpan duration)
+    {
+        double total = duration.TotalSeconds;
+        if (opt.ReframeMode == "director") return total;
+        double start = opt.TrimStartSec > 0.05 ? opt.TrimStartSec : 0;
+        double end = opt.TrimEndSec > opt.TrimStartSec + 0.5 ? Math.Min(opt.TrimEndSec, total) : total;
+        return end - start;
     }
 
     private static string InsertBeforeExtension(string path, string insert)
@@ -399,7 +420,8 @@ public static class Converter
         return path;
     }
 
-    public static async Task ConvertAsync(
+    /// <summary>Converts one file; returns the files written (the parts, for a scene split).</summary>
+    public static async Task<List<string>> ConvertAsync(
         string input, string output, ProbeInfo probe, ConvertOptions opt,
         IProgress<ConversionProgress> progress, IProgress<string> log, CancellationToken ct)
     {
@@ -407,7 +429,7 @@ public static class Converter
         if (opt.ReframeMode == "director")
         {
             await ConvertDirectorAsync(input, output, probe, opt, progress, log, ct);
-            return;
+            return new List<string> { output };
         }
 
         string args = BuildArguments(input, output, probe, opt, out var usedFmt);
@@ -529,6 +551,7 @@ public static class Converter
             foreach (var tmp in PendingTempFiles)
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
             PendingTempFiles.Clear();
+            return outputs;
         }
         catch (OperationCanceledException)
         {

@@ -1675,14 +1675,14 @@ public sealed class MainForm : Form
             });
 
             Log($"── {Path.GetFileName(q.Input)} ──");
-            await Converter.ConvertAsync(q.Input, q.Output, q.Probe!, opts, prog, log, ct);
+            var outputs = await Converter.ConvertAsync(q.Input, q.Output, q.Probe!, opts, prog, log, ct);
             // Seam QC: if the source is normal 360 but output shows reprojection seams, flag it
             string seamNote = "";
             if (opts.ReframeMode == "off" && !ct.IsCancellationRequested)
             {
                 try
                 {
-                    double seam = await FrameAnalysis.SeamScoreAsync(ffmpeg, q.Output, ct);
+                    double seam = await FrameAnalysis.SeamScoreAsync(ffmpeg, outputs[0], ct);
                     // A seam score above 0.45 adds a warning to the status but does not fail the
                     // file.
                     if (seam > 0.45) seamNote = $" · ⚠ possible reprojection seams ({seam:P0})";
@@ -1693,7 +1693,10 @@ public sealed class MainForm : Form
             if (s.VerifyOutput && !ct.IsCancellationRequested)
             {
                 q.Status = "Verifying…"; UpdateRow(q);
-                var v = await BatchOps.VerifyOutputAsync(ffmpeg, q.Output, q.Probe!.Duration, opts.OutWidth, opts.OutHeight, ct);
+                // Checked against what was asked for: the trimmed length, and 1920×1080 for flat views.
+                bool flat = opts.ReframeMode != "off";
+                var v = await BatchOps.VerifyOutputAsync(ffmpeg, outputs, TimeSpan.FromSeconds(Converter.OutputSeconds(opts, q.Probe!.Duration)),
+                    flat ? 1920 : opts.OutWidth, flat ? 1080 : opts.OutHeight, ct);
                 q.VerifyBadge = v.Ok ? "✓" : "⚠";
                 if (!v.Ok) seamNote += " · " + v.Notes;
             }

@@ -12,7 +12,7 @@ public class BatchOpsTests
         await Converter.ConvertAsync(Media.Equirect, output, probe, opts, new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), CancellationToken.None);
 
         Assert.InRange(await FrameAnalysis.SeamScoreAsync(Media.Ffmpeg, output, CancellationToken.None), 0, 1);
-        var verified = await BatchOps.VerifyOutputAsync(Media.Ffmpeg, output, probe.Duration, 1024, 512, CancellationToken.None);
+        var verified = await BatchOps.VerifyOutputAsync(Media.Ffmpeg, new[] { output }, probe.Duration, 1024, 512, CancellationToken.None);
         Assert.True(verified.Ok, verified.Notes);
         var (passed, note) = await SmartEncode.QualityGuardAsync(Media.Ffmpeg, Media.Equirect, output, probe.Duration.TotalSeconds, 17.0, CancellationToken.None);
         Assert.True(passed, note);
@@ -26,10 +26,10 @@ public class BatchOpsTests
     [Fact]
     public async Task VerificationNamesWhatIsOff()
     {
-        var wrongSize = await BatchOps.VerifyOutputAsync(Media.Ffmpeg, Media.Equirect, TimeSpan.FromSeconds(10), 3840, 1920, CancellationToken.None);
+        var wrongSize = await BatchOps.VerifyOutputAsync(Media.Ffmpeg, new[] { Media.Equirect }, TimeSpan.FromSeconds(10), 3840, 1920, CancellationToken.None);
         Assert.False(wrongSize.Ok);
-        Assert.Equal("size 1024×512, expected 3840×1920; duration 00:00:02, source 00:00:10", wrongSize.Notes);
-        var missing = await BatchOps.VerifyOutputAsync(Media.Ffmpeg, "/nonexistent/out.mp4", TimeSpan.FromSeconds(2), 1024, 512, CancellationToken.None);
+        Assert.Equal("size 1024×512, expected 3840×1920; duration 00:00:02, expected 00:00:10", wrongSize.Notes);
+        var missing = await BatchOps.VerifyOutputAsync(Media.Ffmpeg, new[] { "/nonexistent/out.mp4" }, TimeSpan.FromSeconds(2), 1024, 512, CancellationToken.None);
         Assert.Equal((false, "output file missing"), (missing.Ok, missing.Notes));
     }
 

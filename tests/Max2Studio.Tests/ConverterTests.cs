@@ -101,6 +101,33 @@ public class ConverterTests
         Assert.Contains(log, l => l.StartsWith("AI Director: camera path locked (1 moves)"));
     }
 
+    [Fact]
+    public async Task FlatViewOfEacMatchesFfmpegsOwnReprojection()
+    {
+        string dir = Media.NewDir("flat");
+        string output = Path.Combine(dir, "flat.mp4"), reference = Path.Combine(dir, "ref.mp4");
+        var probe = await Converter.ProbeAsync(Media.Ffmpeg, Media.Eac360, CancellationToken.None);
+        await Converter.ConvertAsync(Media.Eac360, output, probe, Opts(o => { o.ReframeMode = "flat"; o.FlatYawStart = 30; o.FlatYawEnd = 90; }),
+            new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), CancellationToken.None);
+        Media.Run(Media.Ffmpeg, $"-v error -i \"{Media.Eac360}\" -vf v360=eac:flat:yaw=60:h_fov=110:v_fov=62:w=1920:h=1080 -c:v libx264 -preset ultrafast -crf 17 \"{reference}\"");
+        string psnr = Media.Run(Media.Ffmpeg, $"-i \"{output}\" -i \"{reference}\" -lavfi psnr -f null -");
+        string average = System.Text.RegularExpressions.Regex.Match(psnr, @"average:(\S+)").Groups[1].Value;
+        Assert.True(average == "inf" || double.Parse(average, System.Globalization.CultureInfo.InvariantCulture) > 35, psnr);
+    }
+
+    [Fact]
+    public async Task SceneSplitToMkvCutsOnTheTrimmedTimeline()
+    {
+        string output = Path.Combine(Media.NewDir("split"), "s.mkv");
+        var probe = await Converter.ProbeAsync(Media.Ffmpeg, AnalysisTests.Scenes, CancellationToken.None);
+        var opts = Opts(o => { o.OutWidth = 512; o.OutHeight = 256; o.Container = "mkv"; o.SceneSplit = true; o.ChaptersSec = new() { 1, 4, 7 }; o.TrimStartSec = 1; });
+        var parts = await Converter.ConvertAsync(AnalysisTests.Scenes, output, probe, opts,
+            new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), CancellationToken.None);
+        Assert.Equal(3, parts.Count);
+        foreach (var part in parts)
+            Assert.InRange(double.Parse(Media.Ffprobe(part, "format=duration").Trim().Substring(9), System.Globalization.CultureInfo.InvariantCulture), 2.8, 3.2);
+    }
+
     [Theory]
     [InlineData(InputFormat.Eac360, "-vf \"v360=eac:e:yaw=0:pitch=0:roll=0:interp=cubic,scale=3840:1920:flags=lanczos,format=yuv420p\" -map 0:v:0")]
     [InlineData(InputFormat.DualFisheye, "-filter_complex \"[0:v:0]v360=dfisheye:e:ih_fov=190:iv_fov=190:")]
@@ -127,6 +154,7 @@ public class ConverterTests
 
         string flat = Args(Opts(o => { o.ReframeMode = "flat"; o.FlatYawStart = 0; o.FlatYawEnd = 90; o.ChaptersSec = new() { 5 }; }));
         Assert.Contains("v360=e:flat:yaw=45:h_fov=110:v_fov=62:w=1920:h=1080", flat);
+        Assert.Contains("-vf \"v360=dfisheye:flat:ih_fov=190:iv_fov=190:yaw=45:", Args(Opts(o => o.ReframeMode = "flat"), InputFormat.DualFisheye));
         Assert.DoesNotContain("-map_chapters", flat);
     }
 
@@ -137,6 +165,9 @@ public class ConverterTests
         Assert.Contains("-map_chapters 1", chapters);
         string meta = Converter.PendingTempFiles.Last();
         Assert.Equal(2, File.ReadAllText(meta).Split(new[] { "[CHAPTER]" }, StringSplitOptions.None).Length - 1);
+        // with a trim the cuts move onto the output's timeline, which ends at its trimmed length
+        Args(Opts(o => { o.ChaptersSec = new() { 0.5, 8, 19.5 }; o.TrimStartSec = 2; o.TrimEndSec = 18; }));
+        Assert.Contains("START=0\nEND=6000\ntitle=Scene 1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=6000\nEND=16000\n", File.ReadAllText(Converter.PendingTempFiles.Last()));
 
         string split = Args(Opts(o => { o.ChaptersSec = new() { 1.5, 5.2, 9.9 }; o.SceneSplit = true; }));
         Assert.Contains("-force_key_frames 5,9 -f segment -segment_times 5,9 ", split);
