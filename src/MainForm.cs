@@ -58,6 +58,8 @@ public sealed class MainForm : Form
     private CancellationTokenSource? _cts;
     private bool _converting;
     private bool _paused;
+    // A watch-folder file arrived while a batch ran; it gets a batch of its own afterwards.
+    private bool _watchArrived;
     private readonly System.Threading.ManualResetEventSlim _pauseEvent = new(true);
     private readonly System.Windows.Forms.ImageList _thumbs = new();
     private int _sortCol = -1;
@@ -1452,15 +1454,22 @@ public sealed class MainForm : Form
         {
             _watcher = new BatchOps.WatchFolderService(_settings.WatchFolder);
             // The event can fire on a worker thread, so queue changes are posted to the UI thread;
-            // a batch starts on its own only when none is running.
+            // a batch starts on its own when none is running, or when the running one ends.
             _watcher.FilesArrived += files =>
             {
                 if (IsDisposed) return;
                 BeginInvoke(new Action(() =>
                 {
-                    Log($"👁 Watch folder: {files.Count} new file(s).");
-                    AddPaths(files);
+                    // Outputs written beside their sources, their parts and AI temp files are the
+                    // program's own and are never queued.
+                    var fresh = files.Where(f => !_queue.Any(q => q.Output != "" &&
+                        (Path.GetFileName(f).StartsWith(Path.GetFileName(q.Output), StringComparison.OrdinalIgnoreCase) ||
+                         Path.GetFileName(f).StartsWith(Path.GetFileNameWithoutExtension(q.Output) + "_part", StringComparison.OrdinalIgnoreCase)))).ToList();
+                    if (fresh.Count == 0) return;
+                    Log($"👁 Watch folder: {fresh.Count} new file(s).");
+                    AddPaths(fresh);
                     if (!_converting && _queue.Any(q => q.Status == "Queued")) _ = RunConversionAsync();
+                    else _watchArrived = _converting;
                 }));
             };
             Log("👁 Watching " + _settings.WatchFolder + " for new videos.");
@@ -1614,6 +1623,7 @@ public sealed class MainForm : Form
             _lblStatus.Text = "Something went wrong — see the log."; Log("ERROR: " + ex.Message);
         }
         finally { SetBusy(false); _cts?.Dispose(); _cts = null; _btnRetry.Enabled = _queue.Any(q => q.Status.StartsWith("Failed")); }
+        if (_watchArrived) { _watchArrived = false; if (!ct.IsCancellationRequested) await RunConversionAsync(); }
     }
 
     private async Task ProcessOneAsync(QueueItem q, int idx, int total, string ffmpeg, bool useNvenc, string rnnoisePath,
