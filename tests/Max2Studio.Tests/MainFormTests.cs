@@ -27,6 +27,28 @@ public class MainFormTests
 
     private static object? Get(object item, string field) => item.GetType().GetField(field)!.GetValue(item);
 
+    /// <summary>The video engine as the first-run download leaves it, handing on to Debian's ffmpeg.</summary>
+    private static void InstallEngine()
+    {
+        Directory.CreateDirectory(ToolPaths.ToolsDir);
+        File.WriteAllText(ToolPaths.FfmpegPath, "#!/bin/sh\nexec /usr/bin/ffmpeg \"$@\"\n");
+        Media.Run("chmod", $"+x \"{ToolPaths.FfmpegPath}\"");
+        File.WriteAllText(Path.Combine(ToolPaths.ToolsDir, "ffmpeg.version.txt"), "test");
+    }
+
+    private static string Batch(string outDir, string more = "") =>
+        $"{{\"OutputDir\":\"{outDir}\",\"ResolutionIndex\":1,\"PresetIndex\":0,\"OpenFolder\":false,\"Notifications\":false{more}}}";
+
+    private static void Until(Func<bool> done, int seconds)
+    {
+        var until = DateTime.Now.AddSeconds(seconds);
+        while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.True(done(), "timed out");
+    }
+
+    private static double Seconds(string file) =>
+        double.Parse(Media.Ffprobe(file, "format=duration").Trim().Substring(9), System.Globalization.CultureInfo.InvariantCulture);
+
     [Fact]
     public void StartsThemedWithMenuStatusAndSavedSettings()
     {
@@ -40,6 +62,9 @@ public class MainFormTests
         Assert.Equal("○ Engine: downloads on first run", status.Items[0].Text);
         Assert.Equal("/videos/out", Media.Field<TextBox>(form, "_txtOutput").Text);
         Assert.Equal(1, Media.Field<ComboBox>(form, "_cmbCodec").SelectedIndex);
+        // CONVERT lies in front of the status label and the buttons beside it, so a click on its centre reaches it
+        var convert = Media.Field<Button>(form, "_btnConvert");
+        Assert.Same(convert, convert.Parent.GetChildAtPoint(new Point(convert.Left + convert.Width / 2, convert.Top + convert.Height / 2)));
         form.Close();
     }
 
@@ -93,21 +118,18 @@ public class MainFormTests
     [Fact]
     public void ConvertRunsTheBatch_SceneSplitVerifyMoveOriginalsReport()
     {
-        Directory.CreateDirectory(ToolPaths.ToolsDir);
-        File.WriteAllText(ToolPaths.FfmpegPath, "#!/bin/sh\nexec /usr/bin/ffmpeg \"$@\"\n");
-        Media.Run("chmod", $"+x \"{ToolPaths.FfmpegPath}\"");
-        File.WriteAllText(Path.Combine(ToolPaths.ToolsDir, "ffmpeg.version.txt"), "test");
+        InstallEngine();
         string src = Path.Combine(Media.NewDir("batch-src"), "trip.mp4");
         File.Copy(AnalysisTests.Scenes, src);
         string outDir = Media.NewDir("batch-out"), done = Media.NewDir("batch-done");
-        using var form = Open($"{{\"OutputDir\":\"{outDir}\",\"ResolutionIndex\":1,\"PresetIndex\":0,\"OpenFolder\":false,\"Notifications\":false," +
-                              $"\"AiSceneSplit\":true,\"MoveOriginals\":true,\"DoneFolder\":\"{done}\"}}");
+        using var form = Open(Batch(outDir, $",\"AiSceneSplit\":true,\"MoveOriginals\":true,\"DoneFolder\":\"{done}\""));
         Media.Call(form, "AddPaths", new object[] { new[] { src } });
 
         Pump((Task)Media.Call(form, "RunConversionAsync")!, 120);
 
         var item = Media.Field<IList>(form, "_queue")[0]!;
         Assert.StartsWith("Done ✓", (string)Get(item, "Status")!);
+        Assert.Equal("✓", Get(item, "VerifyBadge"));
         Assert.Equal(new[] { "trip_4K_360_part000.mp4", "trip_4K_360_part001.mp4", "trip_4K_360_part002.mp4" },
             Directory.GetFiles(outDir).Select(Path.GetFileName).OrderBy(n => n));
         Assert.Contains("projection=equirectangular", Media.Run("/usr/bin/ffprobe", $"-v error -show_streams \"{Path.Combine(outDir, "trip_4K_360_part001.mp4")}\""));
@@ -123,31 +145,176 @@ public class MainFormTests
     {
         using var form = Open("{}");
         var settings = Media.Field<AppSettings>(form, "_settings");
-        using (var prefs = new SettingsForm(settings, Themes.Dark, () => new EncodePreset()))
+        string json = Path.Combine(ToolPaths.AppDataDir, "settings.json");
+        // File → Preferences is modal: a timer works the dialog once it is up
+        void InPreferences(Action<SettingsForm, TabControl> work)
         {
-            prefs.Show();
-            var tabs = prefs.Controls.OfType<TabControl>().Single();
-            Assert.Equal(new[] { "General", "Video", "Audio", "AI", "Batch", "Presets" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
-            tabs.TabPages[1].Controls.OfType<ComboBox>().Single(c => c.AccessibleName == "Container").SelectedIndex = 1;
-            tabs.SelectedIndex = 5;
-            var list = tabs.TabPages[5].Controls.OfType<ListBox>().Single();
-            list.SelectedIndex = 0;
-            tabs.TabPages[5].Controls.OfType<Button>().Single(b => b.Text == "Delete selected").PerformClick();
-            prefs.Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            Exception? failed = null;
+            timer.Tick += (_, _) =>
+            {
+                var prefs = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+                if (prefs == null || !prefs.Visible) return;
+                timer.Stop();
+                try { work(prefs, prefs.Controls.OfType<TabControl>().Single()); }
+                catch (Exception ex) { failed = ex; prefs.Close(); }
+            };
+            timer.Start();
+            Media.Call(form, "OpenPreferences");
+            timer.Dispose();
+            if (failed != null) throw failed;
         }
-        Assert.Equal("mkv", settings.Container);
-        Assert.Equal(2, settings.Presets.Count);
-        settings.Save();
-        Assert.Equal("mkv", AppSettings.Load().Container);
+        Button Pressable(SettingsForm prefs, string text)
+        {
+            var b = prefs.Controls.OfType<Button>().Single(x => x.Text == text);
+            Assert.Same(b, prefs.GetChildAtPoint(new Point(b.Left + b.Width / 2, b.Top + b.Height / 2)));
+            return b;
+        }
 
-        // the Preset box applies "Archive HEVC 8K", now second in the list
-        Media.Field<ComboBox>(form, "_cmbPresetProfile").SelectedIndex = 2;
+        // a preset deleted in the dialog is gone from the main window's list even after Cancel
+        string before = File.ReadAllText(json);
+        InPreferences((prefs, tabs) =>
+        {
+            Assert.Equal(new[] { "General", "Video", "Audio", "AI", "Batch", "Presets" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
+            tabs.SelectedIndex = 5;
+            tabs.TabPages[5].Controls.OfType<ListBox>().Single().SelectedIndex = 0;
+            tabs.TabPages[5].Controls.OfType<Button>().Single(b => b.Text == "Delete selected").PerformClick();
+            Pressable(prefs, "Cancel").PerformClick();
+        });
+        Assert.Equal(before, File.ReadAllText(json));
+        var presetBox = Media.Field<ComboBox>(form, "_cmbPresetProfile");
+        Assert.Equal(new[] { "(choose a preset…)", "Draft 4K — fast preview", "Archive HEVC 8K" }, presetBox.Items.Cast<string>());
+        presetBox.SelectedIndex = 2;
+        Assert.Contains("Preset “Archive HEVC 8K” applied.", Media.Field<TextBox>(form, "_txtLog").Text);
         Assert.Equal(1, Media.Field<ComboBox>(form, "_cmbCodec").SelectedIndex);
         Assert.Equal(80, Media.Field<TrackBar>(form, "_trkQuality").Value);
+
+        InPreferences((prefs, tabs) =>
+        {
+            tabs.TabPages[1].Controls.OfType<ComboBox>().Single(c => c.AccessibleName == "Container").SelectedIndex = 1;
+            Pressable(prefs, "Save").PerformClick();
+        });
+        Assert.Equal("mkv", AppSettings.Load().Container);
+
+        // a preset carries its container
+        settings.Presets.Add(new EncodePreset { Name = "MOV", Container = "mov" });
+        Media.Call(form, "RefreshPresetProfiles");
+        presetBox.SelectedIndex = 3;
+        Assert.Equal("mov", settings.Container);
 
         Media.Field<Button>(form, "_btnTheme").PerformClick();
         Assert.Equal(Themes.Light.Bg, form.BackColor);
         Assert.Equal("light", AppSettings.Load().Theme);
+        form.Close();
+    }
+
+    [Fact]
+    public void QueueRunsInListOrder_ProbedFilesStayQueued_PauseHoldsTheRest()
+    {
+        InstallEngine();
+        string dir = Media.NewDir("order"), outDir = Media.NewDir("order-out");
+        var files = new[] { "a.mp4", "b.mp4", "c.mp4" }.Select(n => Path.Combine(dir, n)).ToArray();
+        foreach (var f in files) File.Copy(Media.Equirect, f);
+        using var form = Open(Batch(outDir));
+        Media.Call(form, "AddPaths", new object[] { files });
+        var queue = Media.Field<IList>(form, "_queue");
+        var lv = Media.Field<ListView>(form, "_lv");
+        lv.Items[2].Selected = true;
+        Media.Call(form, "MoveSelected", -1);
+        Media.Call(form, "MoveSelected", -1);
+        object c = queue[0]!, a = queue[1]!, b = queue[2]!;
+        Assert.EndsWith("c.mp4", (string)Get(c, "Input")!);
+
+        // Predict output size probes the file; it stays Queued, and the trim set in its preview applies
+        Pump((Task)Media.Call(form, "PredictSizeAsync", c)!, 60);
+        Assert.Equal("Queued", Get(c, "Status"));
+        c.GetType().GetField("TrimStartSec")!.SetValue(c, 0.5);
+        c.GetType().GetField("TrimEndSec")!.SetValue(c, 1.5);
+
+        var run = (Task)Media.Call(form, "RunConversionAsync")!;
+        Until(() => (string)Get(c, "Status")! != "Queued", 60);
+        Media.Call(form, "TogglePause");
+        Until(() => ((string)Get(c, "Status")!).StartsWith("Done"), 60);
+        var paused = DateTime.Now.AddSeconds(2);
+        Until(() => DateTime.Now > paused, 5);
+        Assert.Equal(("Queued", "Queued"), (Get(a, "Status"), Get(b, "Status")));
+        Media.Call(form, "TogglePause");
+        Pump(run, 120);
+
+        string log = Media.Field<TextBox>(form, "_txtLog").Text;
+        Assert.True(log.IndexOf("── c.mp4 ──") < log.IndexOf("── a.mp4 ──") && log.IndexOf("── a.mp4 ──") < log.IndexOf("── b.mp4 ──"), log);
+        Assert.InRange(Seconds(Path.Combine(outDir, "c_4K_360.mp4")), 0.9, 1.2);
+        Assert.Contains("All done — 3 file(s) converted", log);
+        form.Close();
+    }
+
+    [Fact]
+    public void SkipIfExistsFindsTheTemplatesName()
+    {
+        InstallEngine();
+        string src = Path.Combine(Media.NewDir("skip"), "clip.mp4"), outDir = Media.NewDir("skip-out");
+        File.Copy(Media.Equirect, src);
+        using var form = Open(Batch(outDir, ",\"SkipIfExists\":true,\"FilenameTemplate\":\"{name}_{fps}fps\""));
+        void Convert()
+        {
+            Media.Call(form, "ClearFinished");
+            Media.Call(form, "AddPaths", new object[] { new[] { src } });
+            Pump((Task)Media.Call(form, "RunConversionAsync")!, 120);
+        }
+        Convert();
+        Convert();
+        Assert.Equal("Skipped (exists)", Get(Media.Field<IList>(form, "_queue")[0]!, "Status"));
+        Assert.Contains("Skipped (already exists): clip_25fps.mp4", Media.Field<TextBox>(form, "_txtLog").Text);
+        Assert.Equal(new[] { "clip_25fps.mp4" }, Directory.GetFiles(outDir).Select(Path.GetFileName));
+        Media.Field<AppSettings>(form, "_settings").SkipIfExists = false;
+        Convert();
+        Assert.True(File.Exists(Path.Combine(outDir, "clip_25fps (2).mp4")));
+        form.Close();
+    }
+
+    [Fact]
+    public void VerificationChecksWhatWasAskedFor_TrimmedFlatAndDirector()
+    {
+        InstallEngine();
+        string src = Path.Combine(Media.NewDir("verify"), "v.mp4"), outDir = Media.NewDir("verify-out");
+        File.Copy(AnalysisTests.Scenes, src);
+        using var form = Open(Batch(outDir, ",\"ReframeMode\":\"flat\""));
+        Media.Call(form, "AddPaths", new object[] { new[] { src } });
+        var item = Media.Field<IList>(form, "_queue")[0]!;
+        item.GetType().GetField("TrimStartSec")!.SetValue(item, 1.0);
+        item.GetType().GetField("TrimEndSec")!.SetValue(item, 5.0);
+        Pump((Task)Media.Call(form, "RunConversionAsync")!, 120);
+        Assert.Equal(("Done ✓", "✓"), (Get(item, "Status"), Get(item, "VerifyBadge")));
+
+        Media.Field<ComboBox>(form, "_cmbReframe").SelectedIndex = 2;
+        item.GetType().GetField("Status")!.SetValue(item, "Queued");
+        Pump((Task)Media.Call(form, "RunConversionAsync")!, 120);
+        Assert.Equal(("Done ✓", "✓"), (Get(item, "Status"), Get(item, "VerifyBadge")));
+        form.Close();
+    }
+
+    [Fact]
+    public void WatchFolderConvertsEachArrivalOnce()
+    {
+        InstallEngine();
+        string dir = Media.NewDir("watched");
+        using var form = Open($"{{\"ResolutionIndex\":1,\"PresetIndex\":0,\"OpenFolder\":false,\"Notifications\":false,\"WatchFolderEnabled\":true,\"WatchFolder\":\"{dir}\"}}");
+        var queue = Media.Field<IList>(form, "_queue");
+        File.Copy(Media.Equirect, Path.Combine(dir, "w1.mp4"));
+        File.Copy(Media.Equirect, Path.Combine(dir, "w2.mp4"));
+        Until(() => Media.Field<bool>(form, "_converting"), 30);
+        // a third clip arrives while the batch runs (held by Pause until it is queued)
+        Media.Call(form, "TogglePause");
+        File.Copy(Media.Equirect, Path.Combine(dir, "w3.mp4"));
+        Until(() => queue.Count == 3, 30);
+        Assert.True(Media.Field<bool>(form, "_converting"));
+        Media.Call(form, "TogglePause");
+        Until(() => queue.Count == 3 && queue.Cast<object>().All(q => ((string)Get(q, "Status")!).StartsWith("Done")) && !Media.Field<bool>(form, "_converting"), 120);
+        var settle = DateTime.Now.AddSeconds(5);
+        Until(() => DateTime.Now > settle, 10);
+        Assert.Equal(3, queue.Count);
+        Assert.Equal(new[] { "w1.mp4", "w1_4K_360.mp4", "w2.mp4", "w2_4K_360.mp4", "w3.mp4", "w3_4K_360.mp4" },
+            Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
         form.Close();
     }
 
