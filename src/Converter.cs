@@ -101,8 +101,7 @@ public static class Converter
         }
 
         // Scene cuts are source times; a trim start moves them onto the output's timeline.
-        double cutShift = opt.TrimStartSec > 0.05 ? opt.TrimStartSec : 0;
-        var cuts = opt.ChaptersSec.Select(t => t - cutShift).ToList();
+        var cuts = opt.ChaptersSec.Select(t => t - TrimStart(opt)).ToList();
 
         // chapters metadata as an extra input
         string? chaptersFile = null;
@@ -196,10 +195,12 @@ public static class Converter
     {
         double total = duration.TotalSeconds;
         if (opt.ReframeMode == "director") return total;
-        double start = opt.TrimStartSec > 0.05 ? opt.TrimStartSec : 0;
         double end = opt.TrimEndSec > opt.TrimStartSec + 0.5 ? Math.Min(opt.TrimEndSec, total) : total;
-        return end - start;
+        return end - TrimStart(opt);
     }
+
+    /// <summary>Where the output starts in the source: a trim start counts past 0.05 s, as for -ss.</summary>
+    private static double TrimStart(ConvertOptions opt) => opt.TrimStartSec > 0.05 ? opt.TrimStartSec : 0;
 
     private static string InsertBeforeExtension(string path, string insert)
     {

@@ -1462,9 +1462,10 @@ public sealed class MainForm : Form
                 {
                     // Outputs written beside their sources, their parts and AI temp files are the
                     // program's own and are never queued.
-                    var fresh = files.Where(f => !_queue.Any(q => q.Output != "" &&
-                        (Path.GetFileName(f).StartsWith(Path.GetFileName(q.Output), StringComparison.OrdinalIgnoreCase) ||
-                         Path.GetFileName(f).StartsWith(Path.GetFileNameWithoutExtension(q.Output) + "_part", StringComparison.OrdinalIgnoreCase)))).ToList();
+                    bool Own(string name) => _queue.Any(q => q.Output != "" &&
+                        (name.StartsWith(Path.GetFileName(q.Output), StringComparison.OrdinalIgnoreCase) ||
+                         name.StartsWith(Path.GetFileNameWithoutExtension(q.Output) + "_part", StringComparison.OrdinalIgnoreCase)));
+                    var fresh = files.Where(f => !Own(Path.GetFileName(f))).ToList();
                     if (fresh.Count == 0) return;
                     Log($"👁 Watch folder: {fresh.Count} new file(s).");
                     AddPaths(fresh);
@@ -1634,11 +1635,10 @@ public sealed class MainForm : Form
         // Slots are taken in list order, and pause is checked once a slot is held, so pausing
         // lets running files finish but holds the rest.
         await sem.WaitAsync(ct);
-        var fileTimer = Stopwatch.StartNew();
         try
         {
             await Task.Run(() => _pauseEvent.Wait(ct), ct);
-            fileTimer.Restart();
+            var fileTimer = Stopwatch.StartNew();
             ct.ThrowIfCancellationRequested();
             q.Timer.Restart();
             q.Status = "Probing…"; UpdateRow(q);

@@ -27,6 +27,8 @@ public class MainFormTests
 
     private static object? Get(object item, string field) => item.GetType().GetField(field)!.GetValue(item);
 
+    private static void Set(object item, string field, object value) => item.GetType().GetField(field)!.SetValue(item, value);
+
     /// <summary>The video engine as the first-run download leaves it, handing on to Debian's ffmpeg.</summary>
     private static void InstallEngine()
     {
@@ -93,7 +95,7 @@ public class MainFormTests
         Media.Call(form, "MoveSelected", 1);
         Assert.Equal(new[] { "b.360", "a.mp4", "c.mov" }, Names());
 
-        queue[0]!.GetType().GetField("Status")!.SetValue(queue[0], "Done ✓");
+        Set(queue[0]!, "Status", "Done ✓");
         Media.Call(form, "ClearFinished");
         Assert.Equal(new[] { "a.mp4", "c.mov" }, Names());
         lv.Items[1].Selected = true;
@@ -228,8 +230,8 @@ public class MainFormTests
         // Predict output size probes the file; it stays Queued, and the trim set in its preview applies
         Pump((Task)Media.Call(form, "PredictSizeAsync", c)!, 60);
         Assert.Equal("Queued", Get(c, "Status"));
-        c.GetType().GetField("TrimStartSec")!.SetValue(c, 0.5);
-        c.GetType().GetField("TrimEndSec")!.SetValue(c, 1.5);
+        Set(c, "TrimStartSec", 0.5);
+        Set(c, "TrimEndSec", 1.5);
 
         var run = (Task)Media.Call(form, "RunConversionAsync")!;
         Until(() => (string)Get(c, "Status")! != "Queued", 60);
@@ -281,13 +283,13 @@ public class MainFormTests
         using var form = Open(Batch(outDir, ",\"ReframeMode\":\"flat\""));
         Media.Call(form, "AddPaths", new object[] { new[] { src } });
         var item = Media.Field<IList>(form, "_queue")[0]!;
-        item.GetType().GetField("TrimStartSec")!.SetValue(item, 1.0);
-        item.GetType().GetField("TrimEndSec")!.SetValue(item, 5.0);
+        Set(item, "TrimStartSec", 1.0);
+        Set(item, "TrimEndSec", 5.0);
         Pump((Task)Media.Call(form, "RunConversionAsync")!, 120);
         Assert.Equal(("Done ✓", "✓"), (Get(item, "Status"), Get(item, "VerifyBadge")));
 
         Media.Field<ComboBox>(form, "_cmbReframe").SelectedIndex = 2;
-        item.GetType().GetField("Status")!.SetValue(item, "Queued");
+        Set(item, "Status", "Queued");
         Pump((Task)Media.Call(form, "RunConversionAsync")!, 120);
         Assert.Equal(("Done ✓", "✓"), (Get(item, "Status"), Get(item, "VerifyBadge")));
         form.Close();
