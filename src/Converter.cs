@@ -617,9 +617,9 @@ public static class Converter
                 ct.ThrowIfCancellationRequested();
                 double yw = yaws[i];
                 double ss = i * segLen;
-                // Each part runs 0.5 s longer than its share but never past the end, so joining
-                // the parts leaves no gaps.
-                double dur = Math.Min(segLen + 0.5, probe.Duration.TotalSeconds - ss);
+                // Each part runs exactly its share (the last one to the end). The parts are
+                // re-encoded from an input seek, so they meet without gaps or repeated frames.
+                double dur = Math.Min(segLen, probe.Duration.TotalSeconds - ss);
                 string flat = "v360=e:flat:yaw=" + yw.ToString("0.##", CultureInfo.InvariantCulture) +
                               ":h_fov=110:v_fov=62:w=1920:h=1080,format=yuv420p";
                 string part = Path.Combine(tmp, $"part{i:000}.mp4");

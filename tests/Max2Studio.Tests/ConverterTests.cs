@@ -93,12 +93,15 @@ public class ConverterTests
     public async Task AiDirectorRendersAFlat1080pCut()
     {
         string output = Path.Combine(Media.NewDir("director"), "dir.mp4");
-        var probe = await Converter.ProbeAsync(Media.Ffmpeg, Media.Equirect, CancellationToken.None);
+        string input = AnalysisTests.Scenes;
+        var probe = await Converter.ProbeAsync(Media.Ffmpeg, input, CancellationToken.None);
         var log = new List<string>();
-        await Converter.ConvertAsync(Media.Equirect, output, probe, Opts(o => o.ReframeMode = "director"),
+        await Converter.ConvertAsync(input, output, probe, Opts(o => o.ReframeMode = "director"),
             new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(log), CancellationToken.None);
         Assert.Contains("width=1920\nheight=1080", Media.Ffprobe(output, "stream=width,height"));
-        Assert.Contains(log, l => l.StartsWith("AI Director: camera path locked (1 moves)"));
+        // as long as the source, within a frame or two: the parts meet without repeats
+        Assert.InRange(int.Parse(Media.Ffprobe(output, "stream=nb_frames").Substring(10)), 249, 252);
+        Assert.Contains(log, l => l.StartsWith("AI Director: camera path locked (2 moves)"));
     }
 
     [Fact]
