@@ -338,6 +338,7 @@ public sealed class MainForm : Form
             AllowDrop = true,
             BorderStyle = BorderStyle.FixedSingle,
             OwnerDraw = true,
+            ShowItemToolTips = true,
             SmallImageList = _thumbs,
             AccessibleName = "Conversion queue. Double-click a file to preview it."
         };
@@ -922,7 +923,7 @@ public sealed class MainForm : Form
             var lvi = new ListViewItem(Path.GetFileName(q.Input));
             lvi.SubItems.Add(q.Probe == null ? "—" : $"{Converter.FormatName(DetectedOrForced(q))}  {q.Probe.Width}×{q.Probe.Height}");
             lvi.SubItems.Add(q.Probe == null ? "—" : q.Probe.Duration.ToString("hh\\:mm\\:ss"));
-            lvi.SubItems.Add(q.Status);
+            lvi.SubItems.Add(q.Status + (string.IsNullOrEmpty(q.VerifyBadge) ? "" : " " + q.VerifyBadge));
             lvi.SubItems.Add("");
             lvi.Tag = q;
             if (!string.IsNullOrEmpty(q.ImageKey)) lvi.ImageKey = q.ImageKey;
@@ -1635,6 +1636,8 @@ public sealed class MainForm : Form
         // Slots are taken in list order, and pause is checked once a slot is held, so pausing
         // lets running files finish but holds the rest.
         await sem.WaitAsync(ct);
+        var outputs = new List<string>();
+        static long Bytes(IEnumerable<string> files) => files.Where(File.Exists).Sum(f => new FileInfo(f).Length);
         try
         {
             await Task.Run(() => _pauseEvent.Wait(ct), ct);
@@ -1685,7 +1688,7 @@ public sealed class MainForm : Form
             });
 
             Log($"── {Path.GetFileName(q.Input)} ──");
-            var outputs = await Converter.ConvertAsync(q.Input, q.Output, q.Probe!, opts, prog, log, ct);
+            outputs = await Converter.ConvertAsync(q.Input, q.Output, q.Probe!, opts, prog, log, ct);
             // Seam QC: if the source is normal 360 but output shows reprojection seams, flag it
             string seamNote = "";
             if (opts.ReframeMode == "off" && !ct.IsCancellationRequested)
@@ -1743,7 +1746,7 @@ public sealed class MainForm : Form
 
             q.Elapsed = fileTimer.Elapsed;
             q.Fraction = 1; q.Status = "Done ✓" + (string.IsNullOrEmpty(seamNote) ? "" : seamNote); tally((true, false));
-            Log($"Saved → {q.Output} ({(File.Exists(q.Output) ? new FileInfo(q.Output).Length : 0) / 1048576.0:F0} MB, {q.Elapsed:hh\\:mm\\:ss}){seamNote}");
+            Log($"Saved → {q.Output} ({Bytes(outputs) / 1048576.0:F0} MB, {q.Elapsed:hh\\:mm\\:ss}){seamNote}");
             } // end else (not skipped)
             }
             catch (OperationCanceledException) { q.Status = "Cancelled"; throw; }
@@ -1760,6 +1763,8 @@ public sealed class MainForm : Form
             q.Timer.Stop();
             UpdateRow(q);
             UpdateTotal();
+            // A split conversion reports its parts' total; otherwise the output name is read.
+            if (outputs.Count == 0) outputs.Add(q.Output);
             lock (reportLock)
             {
                 reportRows.Add(new BatchOps.ReportRow(
@@ -1767,7 +1772,7 @@ public sealed class MainForm : Form
                     q.Probe == null ? "—" : Converter.FormatName(DetectedOrForced(q)),
                     q.Probe?.Duration.ToString("hh\\:mm\\:ss") ?? "—",
                     $"{(_cmbResolution.SelectedIndex == 1 ? "4K" : "8K")} {(_cmbCodec.SelectedIndex == 1 ? "H.265" : "H.264")} CRF {CurrentCrf()}" + (useNvenc ? " NVENC" : ""),
-                    q.Output != "" && File.Exists(q.Output) ? $"{new FileInfo(q.Output).Length / 1048576.0:F0} MB" : "—",
+                    outputs.Any(File.Exists) ? $"{Bytes(outputs) / 1048576.0:F0} MB" : "—",
                     q.Elapsed.ToString("hh\\:mm\\:ss"),
                     q.Status,
                     (q.ErrorDetail.Split('\n').FirstOrDefault() ?? "")

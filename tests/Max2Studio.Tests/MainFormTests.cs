@@ -123,9 +123,11 @@ public class MainFormTests
         InstallEngine();
         string src = Path.Combine(Media.NewDir("batch-src"), "trip.mp4");
         File.Copy(AnalysisTests.Scenes, src);
+        string broken = Path.Combine(Path.GetDirectoryName(src)!, "broken.mp4");
+        File.WriteAllText(broken, "not a video");
         string outDir = Media.NewDir("batch-out"), done = Media.NewDir("batch-done");
         using var form = Open(Batch(outDir, $",\"AiSceneSplit\":true,\"MoveOriginals\":true,\"DoneFolder\":\"{done}\""));
-        Media.Call(form, "AddPaths", new object[] { new[] { src } });
+        Media.Call(form, "AddPaths", new object[] { new[] { src, broken } });
 
         Pump((Task)Media.Call(form, "RunConversionAsync")!, 120);
 
@@ -136,9 +138,20 @@ public class MainFormTests
             Directory.GetFiles(outDir).Select(Path.GetFileName).OrderBy(n => n));
         Assert.Contains("projection=equirectangular", Media.Run("/usr/bin/ffprobe", $"-v error -show_streams \"{Path.Combine(outDir, "trip_4K_360_part001.mp4")}\""));
         Assert.True(File.Exists(Path.Combine(done, "trip.mp4")));
+        // the parts' total size in the log and the report
+        string mb = $"{Directory.GetFiles(outDir).Sum(f => new FileInfo(f).Length) / 1048576.0:F0} MB";
+        Assert.NotEqual("0 MB", mb);
         var report = Media.Field<List<BatchOps.ReportRow>>(form, "_lastReport");
-        Assert.Equal("trip.mp4", report.Single().File);
-        Assert.Contains("All done — 1 file(s) converted", Media.Field<TextBox>(form, "_txtLog").Text);
+        Assert.Equal(mb, report.Single(r => r.File == "trip.mp4").Size);
+        string log = Media.Field<TextBox>(form, "_txtLog").Text;
+        Assert.Contains($"trip_4K_360.mp4 ({mb},", log);
+        Assert.Contains("Finished — 1 converted, 0 skipped, 1 failed", log);
+        // a rebuilt list keeps the verify mark, and hovering the failed row shows why
+        Media.Call(form, "AddPaths", new object[] { new[] { Media.Equirect } });
+        var lv = Media.Field<ListView>(form, "_lv");
+        Assert.Equal(Get(item, "Status") + " ✓", lv.Items[0].SubItems[3].Text);
+        Assert.True(lv.ShowItemToolTips);
+        Assert.StartsWith("No video stream found", lv.Items[1].ToolTipText);
         form.Close();
     }
 
