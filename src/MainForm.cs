@@ -923,7 +923,7 @@ public sealed class MainForm : Form
             var lvi = new ListViewItem(Path.GetFileName(q.Input));
             lvi.SubItems.Add(q.Probe == null ? "—" : $"{Converter.FormatName(DetectedOrForced(q))}  {q.Probe.Width}×{q.Probe.Height}");
             lvi.SubItems.Add(q.Probe == null ? "—" : q.Probe.Duration.ToString("hh\\:mm\\:ss"));
-            lvi.SubItems.Add(q.Status + (string.IsNullOrEmpty(q.VerifyBadge) ? "" : " " + q.VerifyBadge));
+            lvi.SubItems.Add(StatusText(q));
             lvi.SubItems.Add("");
             lvi.Tag = q;
             if (!string.IsNullOrEmpty(q.ImageKey)) lvi.ImageKey = q.ImageKey;
@@ -933,6 +933,9 @@ public sealed class MainForm : Form
         _lv.EndUpdate();
         UpdateEmptyOverlay();
     }
+
+    /// <summary>The Status column: the status followed by the verify mark, if any.</summary>
+    private static string StatusText(QueueItem q) => q.Status + (string.IsNullOrEmpty(q.VerifyBadge) ? "" : " " + q.VerifyBadge);
 
     private void UpdateRow(QueueItem q)
     {
@@ -945,8 +948,7 @@ public sealed class MainForm : Form
             if (lvi.Tag != q) continue;
             lvi.SubItems[1].Text = q.Probe == null ? "—" : $"{Converter.FormatName(DetectedOrForced(q))}  {q.Probe.Width}×{q.Probe.Height}";
             lvi.SubItems[2].Text = q.Probe == null ? "—" : q.Probe.Duration.ToString("hh\\:mm\\:ss");
-            var badge = string.IsNullOrEmpty(q.VerifyBadge) ? "" : " " + q.VerifyBadge;
-            lvi.SubItems[3].Text = q.Status + badge;
+            lvi.SubItems[3].Text = StatusText(q);
             if (!string.IsNullOrEmpty(q.ErrorDetail)) lvi.ToolTipText = q.ErrorDetail;
             if (!string.IsNullOrEmpty(q.ImageKey)) lvi.ImageKey = q.ImageKey;
             _lv.Invalidate();
