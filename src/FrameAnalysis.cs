@@ -26,6 +26,8 @@ public static class FrameAnalysis
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         var frames = new List<FrameSample>();
         using var proc = Process.Start(psi)!;
+        // Stderr is drained alongside, so a flood of decode errors cannot fill its pipe and stall ffmpeg.
+        _ = proc.StandardError.ReadToEndAsync();
         // Each frame is 480 * 240 * 3 = 345,600 bytes of packed RGB24.
         int frameBytes = AW * AH * 3;
         byte[] buf = new byte[frameBytes];
@@ -70,6 +72,7 @@ public static class FrameAnalysis
                 $"-i \"{input}\" -frames:v 1 -vf \"scale={w}:{h}\" -f rawvideo -pix_fmt rgb24 -")
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         using var proc = Process.Start(psi)!;
+        _ = proc.StandardError.ReadToEndAsync();
         // need = w * h * 3. For 960x480 that is 1,382,400 bytes.
         int need = w * h * 3;
         var outB = new byte[need];
@@ -480,6 +483,7 @@ public static class FrameAnalysis
                 $"-i \"{input}\" -frames:v 1 -vf \"{vfChain}\" -f rawvideo -pix_fmt rgb24 -")
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         using var proc = System.Diagnostics.Process.Start(psi)!;
+        _ = proc.StandardError.ReadToEndAsync();
         // vfChain must produce 320x180 frames, or the byte count will not match. A short read
         // returns null.
         const int W = 320, H = 180, need = W * H * 3;

@@ -21,6 +21,14 @@ public class AnalysisTests
         string args = Converter.BuildArguments(Scenes, "/out/s.mp4", new ProbeInfo { Duration = TimeSpan.FromSeconds(10), Fps = 25 }, opts, out _);
         Assert.Contains("deflicker=size=15:mode=am,colorchannelmixer=rr=", args);
         Assert.Equal(3, File.ReadAllText(Converter.PendingTempFiles.Last()).Split(new[] { "[CHAPTER]" }, StringSplitOptions.None).Length - 1);
+
+        // a damaged file floods ffmpeg's error output, and every sample is still read
+        var bytes = File.ReadAllBytes(Media.Clip("long.mp4", "-f lavfi -i testsrc2=s=256x128:r=50", 30, "-c:v libx264 -preset ultrafast"));
+        for (int i = bytes.Length / 10; i < bytes.Length * 9 / 10; i += 500) bytes[i] ^= 0x55;
+        string damaged = Path.Combine(Media.NewDir("damaged"), "d.mp4");
+        File.WriteAllBytes(damaged, bytes);
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        Assert.Equal(59, (await FrameAnalysis.AnalyzeAsync(Media.Ffmpeg, damaged, 30, null, limit.Token)).MotionDiffs.Count);
     }
 
     [Fact]
