@@ -673,10 +673,12 @@ public static class Converter
             UseShellExecute = false, CreateNoWindow = true
         };
         using var proc = Process.Start(psi)!;
+        // On cancel, the encode is killed, which ends the reads below; it does not run on in the background.
+        using var reg = ct.Register(() => { try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { } });
         // Stderr is read to the end before stdout. If ffmpeg fills the stdout pipe first, both
         // processes can block.
-        string err = await proc.StandardError.ReadToEndAsync(ct);
-        await proc.StandardOutput.ReadToEndAsync(ct);
+        string err = await proc.StandardError.ReadToEndAsync();
+        await proc.StandardOutput.ReadToEndAsync();
         await proc.WaitForExitAsync(ct);
         if (ct.IsCancellationRequested) throw new OperationCanceledException(ct);
         if (proc.ExitCode != 0)

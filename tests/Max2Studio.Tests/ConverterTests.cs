@@ -102,6 +102,16 @@ public class ConverterTests
         // as long as the source, within a frame or two: the parts meet without repeats
         Assert.InRange(int.Parse(Media.Ffprobe(output, "stream=nb_frames").Substring(10)), 249, 252);
         Assert.Contains(log, l => l.StartsWith("AI Director: camera path locked (2 moves)"));
+
+        // a cancel during a part's render stops that encode too
+        using var cts = new CancellationTokenSource();
+        string source = Path.Combine(Media.NewDir("director-cancel"), "c.mp4");
+        File.Copy(Media.Equirect, source);
+        var run = Converter.ConvertAsync(source, source + ".out.mp4", await Converter.ProbeAsync(Media.Ffmpeg, source, CancellationToken.None),
+            Opts(o => { o.ReframeMode = "director"; o.Codec = VideoCodec.H265; o.Preset = "veryslow"; }), new SyncProgress<ConversionProgress>(new()),
+            new Progress<string>(l => { if (l.Contains("camera path locked")) cts.CancelAfter(500); }), cts.Token);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        Assert.True(Media.NoFfmpegOn(source));
     }
 
     [Fact]

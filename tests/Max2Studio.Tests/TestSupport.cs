@@ -67,6 +67,21 @@ public static class Media
     public static string Ffprobe(string file, string entries) =>
         Run("/usr/bin/ffprobe", $"-v error -show_entries {entries} -of default=nw=1 \"{file}\"");
 
+    /// <summary>Waits up to 2 s for every ffmpeg whose command line names <paramref name="path"/> to end; true once none runs.</summary>
+    public static bool NoFfmpegOn(string path)
+    {
+        for (var until = DateTime.Now.AddSeconds(2); ; Thread.Sleep(50))
+        {
+            bool any = Directory.GetDirectories("/proc").Any(d =>
+            {
+                try { string cmd = File.ReadAllText(Path.Combine(d, "cmdline")); return cmd.Contains("ffmpeg") && cmd.Contains(path); }
+                catch { return false; }
+            });
+            if (!any) return true;
+            if (DateTime.Now > until) return false;
+        }
+    }
+
     public static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
