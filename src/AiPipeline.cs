@@ -117,9 +117,11 @@ public static class AiPipeline {
                                     "-map", "0:v:0", "-map", "1:a?", "-c", "copy", "-shortest", dst })
             psi.ArgumentList.Add(arg);
         using var proc = Process.Start(psi)!;
+        // On cancel, ffmpeg is killed, which ends the read below and lets go of the temp file.
+        using var reg = ct.Register(() => { try { if (!proc.HasExited) proc.Kill(true); } catch { } });
         // Stderr is drained before waiting, so a full pipe cannot block ffmpeg. Stdout is
         // redirected but never read.
-        var stderr = await proc.StandardError.ReadToEndAsync(ct);
+        var stderr = await proc.StandardError.ReadToEndAsync();
         await proc.WaitForExitAsync(ct);
         // A cancelled run is surfaced as cancellation rather than as an exit-code failure.
         if (ct.IsCancellationRequested) throw new OperationCanceledException(ct);
