@@ -1243,7 +1243,8 @@ public sealed class MainForm : Form
         var task = Task.Run(async () =>
         {
             await ProbeIfNeededAsync(q, ffmpeg, cts.Token);
-            var opts = BuildOptions(ffmpeg, q);
+            // The options read the window's controls, so they are built on the UI thread.
+            var opts = (ConvertOptions)Invoke(new Func<ConvertOptions>(() => BuildOptions(ffmpeg, q)));
             // 17.0 is the quality target passed to the search.
             return await SmartEncode.FindCrfForQualityAsync(ffmpeg, q.Input, q.Probe!, opts, 17.0, log, cts.Token);
         }, cts.Token);
