@@ -247,11 +247,11 @@ public static class RifeEngine
         if (w <= 0 || h <= 0) throw new InvalidOperationException("Couldn't determine the video dimensions of " + srcVideo);
         double targetFps = sourceFps * factor;
 
-        // Expected frame counts are estimated from the probed duration and frame rate; the output
-        // count caps the encoder and serves as the progress denominator.
+        // Expected frame counts are estimated from the probed duration and frame rate; they serve
+        // as the progress denominator and the log line.
         long expectedInFrames = Math.Max(1, (long)Math.Round(info.Duration.TotalSeconds * sourceFps));
-        // This estimate also becomes -frames:v for the encoder, so a probe that overestimates only
-        // ends progress early, but an underestimate truncates the output.
+        // The estimate does not cap the encoder, which takes every frame the pump writes, so a
+        // probe that is off only skews progress.
         long expectedOutFrames = OutputFrameCount((int)Math.Min(expectedInFrames, int.MaxValue), factor);
 
         using var session = new OnnxRifeSession(modelPath);
@@ -264,8 +264,7 @@ public static class RifeEngine
         // header. These must match the w, h and RGB24 layout the pump writes.
         string encArgs = "-hide_banner -y -f rawvideo -pix_fmt rgb24 -s " + w + "x" + h +
                          " -r " + targetFps.ToString("0.######", Inv) + " -i -" +
-                         "  -an -c:v libx264 -preset veryfast -crf 16 -pix_fmt yuv420p" +
-                         " -frames:v " + expectedOutFrames.ToString() + " " + Q(dstVideo);
+                         "  -an -c:v libx264 -preset veryfast -crf 16 -pix_fmt yuv420p " + Q(dstVideo);
 
         // Progress spans remaining 0.05/1.0: the byte-stream pump reports 0..1 over output frames.
         var pumpProg = new Progress<double>(v => progress?.Report(0.05 + v * 0.95));
