@@ -387,12 +387,13 @@ public static class Converter
 
     /// <summary>
     /// Voice clean: RNNoise denoiser when a model file is available,
-    /// otherwise an afftdn spectral denoiser.
+    /// otherwise an afftdn spectral denoiser. The model path is quoted for the filter graph and its
+    /// colons and backslashes escaped for the filter's options, so a drive path stays whole.
     /// </summary>
     private static string BuildVoiceCleanArgs(ConvertOptions opt)
     {
         if (!string.IsNullOrWhiteSpace(opt.RnnoiseModelPath) && System.IO.File.Exists(opt.RnnoiseModelPath))
-            return $"-map 0:a? -af arnndn=m={Q(opt.RnnoiseModelPath)} -c:a aac -b:a 192k ";
+            return $"-map 0:a? -af {Q("arnndn=m='" + opt.RnnoiseModelPath.Replace("\\", "\\\\").Replace(":", "\\:") + "'")} -c:a aac -b:a 192k ";
         return "-map 0:a? -af afftdn=nf=-25:nt=w -c:a aac -b:a 192k ";
     }
 

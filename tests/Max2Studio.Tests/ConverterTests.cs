@@ -87,6 +87,32 @@ public class ConverterTests
         Assert.Contains("format_name=matroska", fmt);
         Assert.InRange(double.Parse(fmt.Split('\n').First(l => l.StartsWith("duration=")).Substring(9), System.Globalization.CultureInfo.InvariantCulture), 0.9, 1.2);
         Assert.Equal(Path.Combine(dir, "equirect-512p_25fps (2).mkv"), Converter.BuildOutputPath(opts, Media.Equirect, probe.Fps));
+
+        // voice clean reads its model from a path with a colon in it, as a drive path has
+        string model = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "C:models")).FullName, "zero.rnnn");
+        File.WriteAllText(model, ZeroVoiceModel());
+        string voiced = Path.Combine(dir, "voiced.mp4");
+        await Converter.ConvertAsync(Media.Equirect, voiced, probe, Opts(o => { o.OutWidth = 1024; o.OutHeight = 512; o.AudioMode = "voiceclean"; o.RnnoiseModelPath = model; }),
+            new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), CancellationToken.None);
+        Assert.Contains("codec_name=aac", Media.Ffprobe(voiced, "stream=codec_name"));
+    }
+
+    /// <summary>A voice model for ffmpeg's arnndn with every weight zero: each layer's inputs, neurons and activation, then its weights.</summary>
+    private static string ZeroVoiceModel()
+    {
+        var text = new System.Text.StringBuilder("rnnoise-nu model file version 1\n");
+        void Layer(int inputs, int neurons, params int[] weights)
+        {
+            text.Append($"{inputs} {neurons} 0\n");
+            foreach (int n in weights) text.Append(string.Join(" ", Enumerable.Repeat("0", n))).Append('\n');
+        }
+        Layer(42, 1, 42, 1);       // input dense
+        Layer(1, 1, 3, 3, 3);      // voice activity GRU
+        Layer(44, 1, 132, 3, 3);   // noise GRU
+        Layer(44, 1, 132, 3, 3);   // denoise GRU
+        Layer(1, 22, 22, 22);      // band gains
+        Layer(1, 1, 1, 1);         // voice activity output
+        return text.ToString();
     }
 
     [Fact]
