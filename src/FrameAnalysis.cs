@@ -425,8 +425,10 @@ public static class FrameAnalysis
                 $"-i \"{input}\" -frames:v 1 -q:v 4 -y \"{destJpg}\"")
         { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         using var p = Process.Start(psi)!;
-        var err = await p.StandardError.ReadToEndAsync(ct);
+        using var reg = ct.Register(() => { try { if (!p.HasExited) p.Kill(true); } catch { } });
+        var err = await p.StandardError.ReadToEndAsync();
         await p.WaitForExitAsync(ct);
+        ct.ThrowIfCancellationRequested();
         if (p.ExitCode != 0 || !File.Exists(destJpg))
             throw new InvalidOperationException("Thumbnail extract failed: " + err.Split('\n').FirstOrDefault());
         return destJpg;

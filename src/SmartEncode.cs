@@ -112,8 +112,10 @@ public static class SmartEncode
             $"[ref][enc]ssim\" -f null -";
         var psi = new ProcessStartInfo(ffmpeg, args) { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         using var proc = Process.Start(psi)!;
-        string err = await proc.StandardError.ReadToEndAsync(ct);
+        using var reg = ct.Register(() => { try { if (!proc.HasExited) proc.Kill(true); } catch { } });
+        string err = await proc.StandardError.ReadToEndAsync();
         await proc.WaitForExitAsync(ct);
+        ct.ThrowIfCancellationRequested();
         // This matches the summary line "All:<ratio> (<dB>)" and takes the dB figure. If there is
         // no match the result is 0, which falls below any positive target.
         var m = Regex.Match(err, @"All:\d\.\d+ \(([\d.]+)\)");
@@ -124,10 +126,13 @@ public static class SmartEncode
     {
         var psi = new ProcessStartInfo(ffmpeg, args) { RedirectStandardError = true, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
         using var proc = Process.Start(psi)!;
+        // On cancel, ffmpeg is killed, which ends the reads below; the cancel is then thrown.
+        using var reg = ct.Register(() => { try { if (!proc.HasExited) proc.Kill(true); } catch { } });
         // Both pipes are drained before waiting for exit, so ffmpeg cannot block on a full pipe.
-        string err = await proc.StandardError.ReadToEndAsync(ct);
-        await proc.StandardOutput.ReadToEndAsync(ct);
+        string err = await proc.StandardError.ReadToEndAsync();
+        await proc.StandardOutput.ReadToEndAsync();
         await proc.WaitForExitAsync(ct);
+        ct.ThrowIfCancellationRequested();
         if (proc.ExitCode != 0) throw new InvalidOperationException("ffmpeg failed: " + err.Split('\n').LastOrDefault());
     }
 
@@ -156,10 +161,10 @@ public static class SmartEncode
             long sampleBytes = new FileInfo(tmp).Length;
             // This uses the real duration, not the clamped one. For example, a 2,000,000-byte
             // sample of a 600 s video gives 250,000 × 600 × 1.1 = 165,000,000 bytes. Any failure
-            // returns 0.
+            // but a cancel returns 0.
             return (long)(sampleBytes / 8.0 * probe.Duration.TotalSeconds * 1.1);
         }
-        catch { return 0; }
+        catch (Exception ex) when (ex is not OperationCanceledException) { return 0; }
         finally { try { File.Delete(tmp); } catch { } }
     }
 
@@ -231,14 +236,14 @@ public static class SmartEncode
                     $"-c:v libx264 -preset ultrafast -crf 18 -an \"{tmp}\"";
                 await RunFfmpegAsync(ffmpeg, args, ct);
                 double db = await MeasureSsimDbAsync(ffmpeg, source, st, tmp, ct);
-                // The check allows 4 dB of slack below the target. Any exception reports passed =
-                // true with a "skipped" message, so a failed check never blocks the encode.
+                // The check allows 4 dB of slack below the target. Any exception but a cancel reports
+                // passed = true with a "skipped" message, so a failed check never blocks the encode.
                 bool passed = db >= targetSsimDb - 4;
                 return (passed, passed ? $"quality guard passed (SSIM {db:F1} dB)" :
                     $"⚠ quality guard: SSIM {db:F1} dB below target {targetSsimDb:F0} dB — consider lower CRF");
             }
             finally { try { File.Delete(tmp); } catch { } }
         }
-        catch (Exception ex) { return (true, "quality guard skipped: " + ex.Message.Split('\n')[0]); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { return (true, "quality guard skipped: " + ex.Message.Split('\n')[0]); }
     }
 }
