@@ -14,7 +14,7 @@ public static class OnnxSessions
         // loaded again with default CPU options.
         try
         {
-            var opts = new SessionOptions();
+            using var opts = new SessionOptions();
             opts.AppendExecutionProvider_DML(0);
             return new InferenceSession(modelPath, opts);
         }
@@ -32,7 +32,7 @@ public static class OnnxSessions
         // The provider string reflects which branch succeeded, not a query of the runtime.
         try
         {
-            var opts = new SessionOptions();
+            using var opts = new SessionOptions();
             opts.AppendExecutionProvider_DML(0);
             return (new InferenceSession(modelPath, opts), "DirectML");
         }

@@ -86,6 +86,7 @@ public sealed class PreviewForm : Form
         Themes.Apply(this, t);
         // The thumbnail loads after the form is shown so ffmpeg work does not delay opening.
         Load += async (_, _) => await LoadThumbnailAsync();
+        FormClosed += (_, _) => _pic.Image?.Dispose();
     }
 
     private async Task LoadThumbnailAsync()
