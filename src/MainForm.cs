@@ -90,7 +90,7 @@ public sealed class MainForm : Form
     /// sequence, including the unused ones, or calls land on the wrong slot.
     /// </summary>
     [ComImport]
-    [Guid("56FDF344-FD6D-11d0-958A-006097C9A090")]
+    [Guid("EA1AFB91-9E28-4B86-90E9-9E9F8A5EEFAF")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface ITaskbarList3
     {
@@ -643,7 +643,8 @@ public sealed class MainForm : Form
         e.DrawBackground();
         using var sf = new StringFormat { LineAlignment = StringAlignment.Center };
         using var b = new SolidBrush(_theme.Muted);
-        e.Graphics.DrawString(e.Header!.Text, new Font("Segoe UI", 9, FontStyle.Bold), b, e.Bounds, sf);
+        using var font = new Font("Segoe UI", 9, FontStyle.Bold);
+        e.Graphics.DrawString(e.Header!.Text, font, b, e.Bounds, sf);
     }
 
     private void Lv_DrawItem(object? sender, DrawListViewItemEventArgs e)
@@ -750,6 +751,8 @@ public sealed class MainForm : Form
         hit.Item.Selected = true;
         var q = (QueueItem)hit.Item.Tag!;
         var menu = new ContextMenuStrip();
+        // Disposed once closed, after the clicked item has run.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         menu.Items.Add("🔍 Preview / trim…", null, (_, _) => PreviewSelected());
         menu.Items.Add("🤖 AI analyze", null, async (_, _) => await AiAnalyzeSelectedAsync());
         menu.Items.Add(new ToolStripSeparator());
