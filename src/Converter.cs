@@ -548,11 +548,6 @@ public static class Converter
                            $"(recognized by Insta360 Studio / YouTube / VLC).");
             }
 
-            // Temp files queued by BuildArguments are cleared here. The list is static, so it is
-            // shared by all conversions.
-            foreach (var tmp in PendingTempFiles)
-                try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
-            PendingTempFiles.Clear();
             return outputs;
         }
         catch (OperationCanceledException)
@@ -563,6 +558,11 @@ public static class Converter
         }
         finally
         {
+            // Temp files queued by BuildArguments are cleared here, whether the run succeeded or
+            // not. The list is static, so it is shared by all conversions.
+            foreach (var tmp in PendingTempFiles)
+                try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
+            PendingTempFiles.Clear();
             proc.Dispose();
         }
     }
@@ -591,10 +591,12 @@ public static class Converter
         IProgress<ConversionProgress> progress, IProgress<string> log, CancellationToken ct)
     {
         log.Report("AI Director: analyzing where the action is…");
+        // An explicit format in the options overrides the detected one, as in BuildArguments.
+        var format = opt.Format == InputFormat.Auto ? probe.DetectedFormat : opt.Format;
         var innerProgress = new Progress<double>(v =>
             progress.Report(new ConversionProgress { Fraction = v * 0.15, Phase = "AI Director: scouting" }));
         List<double> yaws = await FrameAnalysis.ComputeDirectorPathAsync(
-            opt.FfmpegPath, input, probe.DetectedFormat, probe.Duration.TotalSeconds, innerProgress, ct);
+            opt.FfmpegPath, input, format, probe.Duration.TotalSeconds, innerProgress, ct);
 
         log.Report($"AI Director: camera path locked ({yaws.Count} moves). Rendering 1080p…");
 
@@ -606,10 +608,10 @@ public static class Converter
             // The clip is split evenly, one part per planned yaw. For example, 60 s with 4 yaws
             // gives 15 s per part.
             double segLen = probe.Duration.TotalSeconds / yaws.Count;
-            string pre = probe.DetectedFormat == InputFormat.Eac360 ? "v360=eac:e:interp=cubic,"
-                       : probe.DetectedFormat == InputFormat.DualFisheye ? "[0:v:0]v360=dfisheye:e:ih_fov=190:iv_fov=190:interp=cubic,"
+            string pre = format == InputFormat.Eac360 ? "v360=eac:e:interp=cubic,"
+                       : format == InputFormat.DualFisheye ? "[0:v:0]v360=dfisheye:e:ih_fov=190:iv_fov=190:interp=cubic,"
                        : "";
-            // Detected dual fisheye is a single stream holding both eyes. It goes through
+            // Dual fisheye is read as a single stream holding both eyes. It goes through
             // -filter_complex with a labelled output; the other formats can use -vf.
             bool complex = pre.StartsWith("[");
 
