@@ -676,7 +676,7 @@ public static class Converter
             UseShellExecute = false, CreateNoWindow = true
         };
         using var proc = Process.Start(psi)!;
-        // On cancel, the encode is killed, which ends the reads below; it does not run on in the background.
+        // On cancel, the encode is killed, so the reads below end and it does not run on.
         using var reg = ct.Register(() => { try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { } });
         // Stderr is read to the end before stdout. If ffmpeg fills the stdout pipe first, both
         // processes can block.
