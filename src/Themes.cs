@@ -4,9 +4,6 @@ using System.Windows.Forms.Layout;
 
 namespace Max2Studio;
 
-// ========================================================
-// 3 ) GUI-Themes: Dark / Light
-// ========================================================
 public sealed record UiTheme(string Name, Color Bg, Color Panel, Color Panel2, Color Accent, Color AccentDark,
     Color Fg, Color Muted, Color Good, Color Bad, Color Warn, Color ListBg, Color LogBg);
 
