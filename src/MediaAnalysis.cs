@@ -1,6 +1,6 @@
 namespace Max2Studio;
 
-/// <summary>单帧采样（RGB 降采样后的工作缓冲）。</summary>
+/// <summary>One sampled frame: the downsampled RGB working buffer and its stats.</summary>
 public sealed class FrameSample
 {
     /// <summary>
@@ -10,12 +10,12 @@ public sealed class FrameSample
     public int W, H;
     public double TimeSec;
     public double Brightness;   // 0–255
-    public double Sharpness;   // 拉普拉斯能量近似
-    public double Colorfulness; // Hasler-Suesstrunk 近似
+    public double Sharpness;   // mean luma gradient
+    public double Colorfulness; // Hasler-Suesstrunk estimate
     public byte[] Rgb = Array.Empty<byte>();
 }
 
-/// <summary>内容分析汇总。</summary>
+/// <summary>Summary of the content analysis of one video.</summary>
 public sealed class ContentReport
 {
     public double Brightness, Contrast, Sharpness, NoiseSigma, MotionLevel;
