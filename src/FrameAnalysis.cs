@@ -10,7 +10,7 @@ namespace Max2Studio;
 public static class FrameAnalysis
 {
     const int AW = 480, AH = 240;
-    const double Fps = 2.0; // analysis sampling rate
+    internal const double Fps = 2.0; // analysis sampling rate
     const int MaxSamples = 60; // cap for very long videos
 
     public static async Task<List<FrameSample>> DecodeSamplesAsync(string ffmpeg, string input,
@@ -384,9 +384,9 @@ public static class FrameAnalysis
     /// <summary>Cheap post-encode seam score: vertical-edge strength at the eighths of the frame at 1s vs. the frame average.</summary>
     public static async Task<double> SeamScoreAsync(string ffmpeg, string convertedFile, CancellationToken ct)
     {
-        var frame = await DecodeOneFrameAsync(ffmpeg, convertedFile, 1.0, 960, 480, ct);
-        if (frame.Length == 0) return 0;
         int W = 960, H = 480;
+        var frame = await DecodeOneFrameAsync(ffmpeg, convertedFile, 1.0, W, H, ct);
+        if (frame.Length == 0) return 0;
         double c = 0;
         for (int x = 0; x < W; x += 32) c += SeamAt(x, frame, W, H);
         // Averages 30 columns taken every 32 px, which is the baseline edge strength.

@@ -1295,8 +1295,8 @@ public sealed class MainForm : Form
                 _lblStatus.Text = "Analyzing motion…";
                 q.Analysis = await FrameAnalysis.AnalyzeAsync(ffmpeg, q.Input, q.Probe!.Duration.TotalSeconds, null, CancellationToken.None);
             }
-            // Highlights use the motion differences with threshold 2.0 and at most 3 clips.
-            var ranges = FrameAnalysis.FindHighlights(q.Analysis.MotionDiffs, 2.0, q.Probe!.Duration.TotalSeconds, 3);
+            // Highlights come from the motion differences, sampled at the analysis rate; at most 3 clips.
+            var ranges = FrameAnalysis.FindHighlights(q.Analysis.MotionDiffs, FrameAnalysis.Fps, q.Probe!.Duration.TotalSeconds, 3);
             if (ranges.Count == 0) { MessageBox.Show(this, "No clear highlight moments found — the footage is calm throughout.", "Highlight reel", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             string outDir = string.IsNullOrWhiteSpace(_txtOutput.Text) ? Path.GetDirectoryName(q.Input)! : _txtOutput.Text;
             int n = 0;
@@ -1322,7 +1322,7 @@ public sealed class MainForm : Form
     {
         // The engine counts as installed only when both the binary and its version file exist;
         // otherwise the download dialog runs.
-        try { var verFile = Path.Combine(ToolPaths.ToolsDir, "ffmpeg.version.txt"); if (File.Exists(ToolPaths.FfmpegPath) && File.Exists(verFile)) return ToolPaths.FfmpegPath; } catch { }
+        try { if (File.Exists(ToolPaths.FfmpegPath) && File.Exists(ToolPaths.VersionFile)) return ToolPaths.FfmpegPath; } catch { }
         // The cancel button cancels the batch token, which is also the token passed to the
         // download.
         using var dlg = new EngineDownloadDialog(_theme, () => _cts?.Cancel());
@@ -1416,20 +1416,20 @@ public sealed class MainForm : Form
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
             _updateBtn.Enabled = false;
-            var progress = new Progress<string>(s => { if (IsDisposed) return; _status.ForeColor = Color.FromArgb(148, 156, 171); _status.Text = s; });
+            var progress = new Progress<string>(s => { if (IsDisposed) return; _status.ForeColor = Themes.Dark.Muted; _status.Text = s; });
             try
             {
                 ((IProgress<string>)progress).Report("Checking for updates…");
                 var m = await Updater.GetLatestAsync(ct);
                 var asm = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
                 var current = asm == null ? "0" : $"{asm.Major}.{asm.Minor}.{asm.Build}";
-                if (m == null) { _status.ForeColor = Color.FromArgb(255, 190, 90); _status.Text = "Couldn't reach the update server. Try again later."; return; }
-                if (!Updater.IsNewer(m.Version, current)) { _status.ForeColor = Color.FromArgb(80, 200, 120); _status.Text = $"✓ You're on the latest version (v{current})."; return; }
+                if (m == null) { _status.ForeColor = Themes.Dark.Warn; _status.Text = "Couldn't reach the update server. Try again later."; return; }
+                if (!Updater.IsNewer(m.Version, current)) { _status.ForeColor = Themes.Dark.Good; _status.Text = $"✓ You're on the latest version (v{current})."; return; }
                 _owner?.MarkUpdateAvailable(m.Version);
                 if (MessageBox.Show(this, $"Max2Studio v{m.Version} is available (you have v{current}).{(string.IsNullOrWhiteSpace(m.Notes) ? "" : "\n\n" + m.Notes)}\n\nDownload and install it now? The app will close and reopen on the new version.", "Update available", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 { _status.Text = $"Update v{m.Version} skipped — you're still on v{current}."; return; }
                 var zip = await Updater.DownloadAsync(m.Zip, m.Version, progress, ct);
-                _status.ForeColor = Color.FromArgb(80, 200, 120);
+                _status.ForeColor = Themes.Dark.Good;
                 _status.Text = "Installing — the app will close and reopen…";
                 await Task.Delay(900, ct);
                 Updater.InstallAndRelaunch(zip);
@@ -1438,7 +1438,7 @@ public sealed class MainForm : Form
                 Application.Exit();
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) { _status.ForeColor = Color.FromArgb(235, 90, 90); _status.Text = "Update failed: " + ex.Message; }
+            catch (Exception ex) { _status.ForeColor = Themes.Dark.Bad; _status.Text = "Update failed: " + ex.Message; }
             finally { _updateBtn.Enabled = true; }
         }
     }
@@ -1558,7 +1558,7 @@ public sealed class MainForm : Form
             // stays empty.
             if (_settings.AudioMode == "voiceclean")
             {
-                var entry = AiCatalog.Find("rnnoise");
+                var entry = AiCatalog.Find(AiCatalog.RnnoiseName);
                 if (entry != null)
                 {
                     try
@@ -1896,8 +1896,7 @@ public sealed class MainForm : Form
     {
         try
         {
-            var verFile = Path.Combine(ToolPaths.ToolsDir, "ffmpeg.version.txt");
-            bool ready = File.Exists(ToolPaths.FfmpegPath) && File.Exists(verFile);
+            bool ready = File.Exists(ToolPaths.FfmpegPath) && File.Exists(ToolPaths.VersionFile);
             _stEngine.Text = ready ? "● Engine: ready" : "○ Engine: downloads on first run";
             _stEngine.ForeColor = ready ? _theme.Good : _theme.Warn;
         }

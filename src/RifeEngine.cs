@@ -232,7 +232,7 @@ public static class RifeEngine
         if (factor == 1) throw new ArgumentException("Factor 1 (off) does nothing — pass 2 or 4.", nameof(factor));
         if (!File.Exists(srcVideo)) throw new FileNotFoundException("Source video not found: " + srcVideo, srcVideo);
 
-        ModelEntry entry = AiCatalog.Find("rife") ?? throw new InvalidOperationException("RIFE model is not in the AI catalog.");
+        ModelEntry entry = AiCatalog.Find(AiCatalog.RifeName) ?? throw new InvalidOperationException("RIFE model is not in the AI catalog.");
 
         // 0..0.05 reserved for the model download; the decode+run+encode pump spans 0.05..1.0.
         var dlProg = new Progress<double>(v => progress?.Report(v * 0.05));

@@ -23,7 +23,7 @@ public static class ToolPaths
 
     public static string FfmpegPath => Path.Combine(ToolsDir, OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg");
 
-    private static string VersionFile => Path.Combine(ToolsDir, "ffmpeg.version.txt");
+    public static string VersionFile => Path.Combine(ToolsDir, "ffmpeg.version.txt");
 
     /// <summary>
     /// Returns the engine's path, downloading and unpacking it first when it (or its version
