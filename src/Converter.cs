@@ -87,7 +87,7 @@ public static class Converter
         sb.Append($"-i {Q(input)} ");
 
         bool useNadirImage = opt.NadirPatch && !string.IsNullOrWhiteSpace(opt.NadirImagePath)
-                             && System.IO.File.Exists(opt.NadirImagePath) && !flat;
+                             && File.Exists(opt.NadirImagePath) && !flat;
         int nadirInputIndex = -1;
         if (useNadirImage)
         {
@@ -251,14 +251,7 @@ public static class Converter
     // the bottom of the frame to hide the tripod.
     private static string BuildEacNadirChain(ConvertOptions opt)
     {
-        var o = new ConvertOptions
-        {
-            Format = opt.Format, OutWidth = opt.OutWidth, OutHeight = opt.OutHeight,
-            YawDeg = opt.YawDeg, PitchDeg = opt.PitchDeg, RollDeg = opt.RollDeg,
-            HorizonPitchCorr = opt.HorizonPitchCorr,
-            AiAutoExposure = opt.AiAutoExposure, AwbGains = opt.AwbGains, CustomFilter = opt.CustomFilter
-        };
-        string proj = BuildEquirectChain("eac", o);
+        string proj = BuildEquirectChain("eac", CloneForNadir(opt));
         // The bottom 16% of the frame, from 84% of the height down, is blurred and laid back in
         // the same place. The blur covers the tripod pole at the nadir.
         return "[0:v:0]" + proj + ",split[a][b];" +
@@ -268,14 +261,7 @@ public static class Converter
 
     private static string BuildEacNadirImageChain(ConvertOptions opt, int nadirIdx)
     {
-        var o = new ConvertOptions
-        {
-            Format = opt.Format, OutWidth = opt.OutWidth, OutHeight = opt.OutHeight,
-            YawDeg = opt.YawDeg, PitchDeg = opt.PitchDeg, RollDeg = opt.RollDeg,
-            HorizonPitchCorr = opt.HorizonPitchCorr,
-            AiAutoExposure = opt.AiAutoExposure, AwbGains = opt.AwbGains, CustomFilter = opt.CustomFilter
-        };
-        string baseChain = BuildEquirectChain("eac", o);
+        string baseChain = BuildEquirectChain("eac", CloneForNadir(opt));
         return $"[0:v:0]{baseChain}[base];" +
                $"[{nadirIdx}:v]scale=iw*0.5:-1,format=rgba," +
                $"colorchannelmixer=aa=0.95[nadir];" +
@@ -392,7 +378,7 @@ public static class Converter
     /// </summary>
     private static string BuildVoiceCleanArgs(ConvertOptions opt)
     {
-        if (!string.IsNullOrWhiteSpace(opt.RnnoiseModelPath) && System.IO.File.Exists(opt.RnnoiseModelPath))
+        if (!string.IsNullOrWhiteSpace(opt.RnnoiseModelPath) && File.Exists(opt.RnnoiseModelPath))
             return $"-map 0:a? -af {Q("arnndn=m='" + opt.RnnoiseModelPath.Replace("\\", "\\\\").Replace(":", "\\:") + "'")} -c:a aac -b:a 192k ";
         return "-map 0:a? -af afftdn=nf=-25:nt=w -c:a aac -b:a 192k ";
     }
@@ -716,8 +702,7 @@ public static class Converter
         // file is not created here, so another writer could take the name first.
         while (unique && File.Exists(path))
         {
-            string dir = opt.OutputDir;
-            path = Path.Combine(dir, $"{stem} ({n++}){ext}");
+            path = Path.Combine(opt.OutputDir, $"{stem} ({n++}){ext}");
         }
         return path;
     }

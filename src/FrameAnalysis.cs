@@ -115,7 +115,7 @@ public static class FrameAnalysis
                 // sharpness: luma gradient towards the right and lower neighbours
                 if (x + 2 < w && y + 2 < h)
                 {
-                    int i2 = ((y) * w + x + 2) * 3, i3 = ((y + 2) * w + x) * 3;
+                    int i2 = (y * w + x + 2) * 3, i3 = ((y + 2) * w + x) * 3;
                     double d = Math.Abs(l - Luma(f.Rgb[i2], f.Rgb[i2 + 1], f.Rgb[i2 + 2])) +
                                Math.Abs(l - Luma(f.Rgb[i3], f.Rgb[i3 + 1], f.Rgb[i3 + 2]));
                     sharp += d;
@@ -127,8 +127,8 @@ public static class FrameAnalysis
         f.Sharpness = sharp / px;
         // Hasler-Susstrunk colourfulness metric
         double meanRG = cSum / px, meanYB = cSum2 / px;
-        double varN = Math.Sqrt(Math.Max(0, (d2rg) / px - Math.Pow(meanRG, 2)));
-        double varC = Math.Sqrt(Math.Max(0, (d2yb) / px - Math.Pow(meanYB, 2)));
+        double varN = Math.Sqrt(Math.Max(0, d2rg / px - Math.Pow(meanRG, 2)));
+        double varC = Math.Sqrt(Math.Max(0, d2yb / px - Math.Pow(meanYB, 2)));
         // Combines the rg/yb spread with 0.3 times the magnitude of their means.
         f.Colorfulness = Math.Sqrt(varN * varN + varC * varC) + 0.3 * Math.Sqrt(meanRG * meanRG + meanYB * meanYB);
         _lastContrast = Math.Sqrt(varL);
@@ -196,7 +196,6 @@ public static class FrameAnalysis
         if (frames.Count == 0) { rep.Summary = "Could not sample any frames."; return rep; }
         foreach (var f in frames) ComputeStats(f);
         rep.Brightness = frames.Average(f => f.Brightness);
-        rep.Contrast = _lastContrast; // refreshed per-frame earlier
         // Contrast here is the standard deviation of per-frame mean brightness across the clip.
         rep.Contrast = Math.Sqrt(Math.Max(0, frames.Average(f => f.Brightness * f.Brightness) - rep.Brightness * rep.Brightness));
         rep.Sharpness = frames.Average(f => f.Sharpness);
@@ -247,12 +246,12 @@ public static class FrameAnalysis
         int head = 0; for (; head < frames.Count && frames[head].Brightness < 12; head++) { }
         // Leading frames darker than 12 are converted to seconds. For example, 3 dark frames give
         // 1.5 s.
-        rep.BlackHeadSec = head * 1.0 / Fps;
+        rep.BlackHeadSec = head / Fps;
         int tail = frames.Count - 1; for (; tail >= 0 && frames[tail].Brightness < 12; tail--) { }
         // Math.Max keeps tail at -1 or above, so an all-dark clip counts every frame as tail
         // before the line below resets both.
         int tailBlack = frames.Count - 1 - Math.Max(tail, -1);
-        rep.BlackTailSec = tailBlack * 1.0 / Fps;
+        rep.BlackTailSec = tailBlack / Fps;
         if (head >= frames.Count) { rep.BlackHeadSec = 0; rep.BlackTailSec = 0; } // whole clip dark
 
         // best thumbnail within the middle 80%
@@ -481,10 +480,10 @@ public static class FrameAnalysis
     public static async Task<FrameSample?> DecodeFilteredFrameAsync(string ffmpeg, string input,
         double timeSec, string vfChain, CancellationToken ct)
     {
-        var psi = new ProcessStartInfo(ffmpeg, $"-hide_banner -loglevel error -ss {timeSec.ToString(System.Globalization.CultureInfo.InvariantCulture)} " +
+        var psi = new ProcessStartInfo(ffmpeg, $"-hide_banner -loglevel error -ss {timeSec.ToString(CultureInfo.InvariantCulture)} " +
                 $"-i \"{input}\" -frames:v 1 -vf \"{vfChain}\" -f rawvideo -pix_fmt rgb24 -")
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
-        using var proc = System.Diagnostics.Process.Start(psi)!;
+        using var proc = Process.Start(psi)!;
         _ = proc.StandardError.ReadToEndAsync();
         // vfChain must produce 320x180 frames, or the byte count will not match. A short read
         // returns null.
@@ -530,7 +529,7 @@ public static class FrameAnalysis
                 ct.ThrowIfCancellationRequested();
                 double yaw = k * 45.0;
                 // The invariant format keeps a '.' decimal separator in the filter arguments.
-                string vf = pre + $"v360=e:flat:yaw={yaw.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}" +
+                string vf = pre + $"v360=e:flat:yaw={yaw.ToString("0.##", CultureInfo.InvariantCulture)}" +
                             ":h_fov=110:v_fov=62:w=320:h=180,format=rgb24";
                 var f = await DecodeFilteredFrameAsync(ffmpeg, input, t, vf, ct);
                 if (f == null) { score[s, k] = 0; } // tolerate bad decode

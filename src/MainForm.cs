@@ -54,18 +54,18 @@ public sealed class MainForm : Form
     private ToolStripStatusLabel _stThroughput;
     private System.Windows.Forms.Timer? _animTimer;
 
-    private readonly System.Collections.Generic.List<QueueItem> _queue = new();
+    private readonly List<QueueItem> _queue = new();
     private CancellationTokenSource? _cts;
     private bool _converting;
     private bool _paused;
     // A watch-folder file arrived while a batch ran; it gets a batch of its own afterwards.
     private bool _watchArrived;
-    private readonly System.Threading.ManualResetEventSlim _pauseEvent = new(true);
-    private readonly System.Windows.Forms.ImageList _thumbs = new();
+    private readonly ManualResetEventSlim _pauseEvent = new(true);
+    private readonly ImageList _thumbs = new();
     private int _sortCol = -1;
     private bool _sortAsc = true;
-    private readonly System.Drawing.Font _rowFont = new("Segoe UI", 9f);
-    private System.Collections.Generic.List<BatchOps.ReportRow> _lastReport = new();
+    private readonly Font _rowFont = new("Segoe UI", 9f);
+    private List<BatchOps.ReportRow> _lastReport = new();
     // taskbar progress (COM ITaskbarList3)
     private ITaskbarList3? _taskbar;
     private void TaskbarProgress(double fraction, int state)
@@ -136,7 +136,7 @@ public sealed class MainForm : Form
         public double Fraction;
         public string Output = "";
         public string ErrorDetail = "";
-        public System.Diagnostics.Stopwatch Timer = new();
+        public Stopwatch Timer = new();
         public double TrimStartSec, TrimEndSec;
         public ContentReport? Analysis;
         public string ImageKey = "";
@@ -664,7 +664,7 @@ public sealed class MainForm : Form
     {
         var q = (QueueItem)e.Item!.Tag!;
         var g = e.Graphics!;
-        var b = new Rectangle(e.Bounds.X, e.Bounds.Y, e.Bounds.Width, e.Bounds.Height);
+        var b = e.Bounds;
         Color fg = e.Item.Selected ? Color.White
                  : q.Status.StartsWith("Failed") ? _theme.Bad
                  : q.Status.StartsWith("Done") ? _theme.Good
@@ -1026,14 +1026,13 @@ public sealed class MainForm : Form
     /// </summary>
     private InputFormat DetectedOrForced(QueueItem q)
     {
-        InputFormat fmt = _cmbFormat.SelectedIndex switch
+        return _cmbFormat.SelectedIndex switch
         {
             1 => InputFormat.Eac360,
             2 => InputFormat.DualFisheye,
             3 => InputFormat.EquirectPassthrough,
             _ => q.Probe?.DetectedFormat ?? InputFormat.Eac360,
         };
-        return fmt;
     }
 
     // ---------------------------- settings ----------------------------
@@ -1584,7 +1583,7 @@ public sealed class MainForm : Form
             using var sleepGuard = _settings.PreventSleep ? new BatchOps.SleepGuard() : null;
             // Parallel encodes are limited to 1–4 whatever the setting holds.
             using var sem = new SemaphoreSlim(Math.Clamp(_settings.MaxParallel, 1, 4));
-            var reportRows = new System.Collections.Generic.List<BatchOps.ReportRow>();
+            var reportRows = new List<BatchOps.ReportRow>();
             var reportLock = new object();
             // Counters are changed from continuations that resume on the UI context, which is how
             // the plain increments stay consistent.
@@ -1636,7 +1635,7 @@ public sealed class MainForm : Form
 
     private async Task ProcessOneAsync(QueueItem q, int idx, int total, string ffmpeg, bool useNvenc, string rnnoisePath,
         SemaphoreSlim sem, IProgress<string> log, CancellationToken ct,
-        System.Collections.Generic.List<BatchOps.ReportRow> reportRows, object reportLock,
+        List<BatchOps.ReportRow> reportRows, object reportLock,
         Action<(bool ok, bool skip)> tally, Action<long> addBytes)
     {
         // Slots are taken in list order, and pause is checked once a slot is held, so pausing
