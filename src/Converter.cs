@@ -124,11 +124,11 @@ public static class Converter
             // perspective from the original sphere (camera reframing), 16:9 from the middle view,
             // read in the source's own projection
             string from = usedFormat == InputFormat.Eac360 ? "eac:flat" : usedFormat == InputFormat.DualFisheye ? "dfisheye:flat:ih_fov=190:iv_fov=190" : "e:flat";
-            double gYaw = (opt.FlatYawStart + opt.FlatYawEnd) / 2.0;
+            double midYaw = (opt.FlatYawStart + opt.FlatYawEnd) / 2.0;
             // Flat output is always 1920x1080 with a 110° by 62° field of view, and uses one fixed
             // yaw midway between the start and end yaws. It never pans between them.
             int w = 1920, h = 1080;
-            string chain = $"v360={from}:yaw={gYaw.ToString("0.##", CultureInfo.InvariantCulture)}:h_fov=110:v_fov=62:w={w}:h={h},format=yuv420p";
+            string chain = $"v360={from}:yaw={midYaw.ToString("0.##", CultureInfo.InvariantCulture)}:h_fov=110:v_fov=62:w={w}:h={h},format=yuv420p";
             sb.Append($"-vf {Q(chain)} ");
             sb.Append("-map 0:v:0 ");
         }
@@ -604,28 +604,28 @@ public static class Converter
             for (int i = 0; i < yaws.Count; i++)
             {
                 ct.ThrowIfCancellationRequested();
-                double yw = yaws[i];
+                double yaw = yaws[i];
                 double ss = i * segLen;
                 // Each part runs exactly its share (the last one to the end). The parts are
                 // re-encoded from an input seek, so they meet without gaps or repeated frames.
                 double dur = Math.Min(segLen, probe.Duration.TotalSeconds - ss);
-                string flat = "v360=e:flat:yaw=" + yw.ToString("0.##", CultureInfo.InvariantCulture) +
+                string flat = "v360=e:flat:yaw=" + yaw.ToString("0.##", CultureInfo.InvariantCulture) +
                               ":h_fov=110:v_fov=62:w=1920:h=1080,format=yuv420p";
                 string part = Path.Combine(tmp, $"part{i:000}.mp4");
 
-                string a;
+                string args;
                 if (complex)
-                    a = $"-hide_banner -y -ss {ss.ToString("0.###", CultureInfo.InvariantCulture)} " +
-                        $"-t {dur.ToString("0.###", CultureInfo.InvariantCulture)} " +
-                        $"-i \"{input}\" -filter_complex \"{pre}{flat}[v]\" -map \"[v]\" -map 0:a? " +
-                        $"{BuildVideoCodecArgs(opt)}-c:a aac -b:a 128k \"{part}\"";
+                    args = $"-hide_banner -y -ss {ss.ToString("0.###", CultureInfo.InvariantCulture)} " +
+                           $"-t {dur.ToString("0.###", CultureInfo.InvariantCulture)} " +
+                           $"-i \"{input}\" -filter_complex \"{pre}{flat}[v]\" -map \"[v]\" -map 0:a? " +
+                           $"{BuildVideoCodecArgs(opt)}-c:a aac -b:a 128k \"{part}\"";
                 else
-                    a = $"-hide_banner -y -ss {ss.ToString("0.###", CultureInfo.InvariantCulture)} " +
-                        $"-t {dur.ToString("0.###", CultureInfo.InvariantCulture)} " +
-                        $"-i \"{input}\" -vf \"{pre}{flat}\" -map 0:v:0 -map 0:a? " +
-                        $"{BuildVideoCodecArgs(opt)}-c:a aac -b:a 128k \"{part}\"";
+                    args = $"-hide_banner -y -ss {ss.ToString("0.###", CultureInfo.InvariantCulture)} " +
+                           $"-t {dur.ToString("0.###", CultureInfo.InvariantCulture)} " +
+                           $"-i \"{input}\" -vf \"{pre}{flat}\" -map 0:v:0 -map 0:a? " +
+                           $"{BuildVideoCodecArgs(opt)}-c:a aac -b:a 128k \"{part}\"";
 
-                await RunEncodeAsync(opt.FfmpegPath, a, ct);
+                await RunEncodeAsync(opt.FfmpegPath, args, ct);
                 parts.Add(part);
 
                 progress.Report(new ConversionProgress

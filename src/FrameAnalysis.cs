@@ -127,10 +127,10 @@ public static class FrameAnalysis
         f.Sharpness = sharp / px;
         // Hasler-Susstrunk colourfulness metric
         double meanRG = cSum / px, meanYB = cSum2 / px;
-        double varN = Math.Sqrt(Math.Max(0, d2rg / px - Math.Pow(meanRG, 2)));
-        double varC = Math.Sqrt(Math.Max(0, d2yb / px - Math.Pow(meanYB, 2)));
+        double sdRG = Math.Sqrt(Math.Max(0, d2rg / px - Math.Pow(meanRG, 2)));
+        double sdYB = Math.Sqrt(Math.Max(0, d2yb / px - Math.Pow(meanYB, 2)));
         // Combines the rg/yb spread with 0.3 times the magnitude of their means.
-        f.Colorfulness = Math.Sqrt(varN * varN + varC * varC) + 0.3 * Math.Sqrt(meanRG * meanRG + meanYB * meanYB);
+        f.Colorfulness = Math.Sqrt(sdRG * sdRG + sdYB * sdYB) + 0.3 * Math.Sqrt(meanRG * meanRG + meanYB * meanYB);
         _lastContrast = Math.Sqrt(varL);
         _lastAvgR = mR / px; _lastAvgG = mG / px; _lastAvgB = mB / px;
     }
@@ -210,25 +210,25 @@ public static class FrameAnalysis
         rep.MotionLevel = diffs.Count == 0 ? 0 : diffs.Average();
         rep.MotionDiffs = diffs;
         // average colour over the middle half of the clip, for white balance
-        double carR = 0, carG = 0, carB = 0; int cpx = 0;
+        double meanR = 0, meanG = 0, meanB = 0;
         // The middle half of the frames. For example, 20 frames give a=5 and b=15. With fewer than
         // 2 frames the range is empty, the averages stay 0, and every gain clamps to 0.7.
         int a = frames.Count / 4, b = frames.Count * 3 / 4;
         for (int i = a; i < b; i++)
         {
-            var fr = frames[i]; double rr = 0, gg = 0, bb = 0; int ct2 = 0;
-            for (int y = 0; y < fr.H; y += 8) for (int x = 0; x < fr.W; x += 8) { int fi = (y * fr.W + x) * 3; rr += fr.Rgb[fi]; gg += fr.Rgb[fi + 1]; bb += fr.Rgb[fi + 2]; ct2++; }
-            carR += rr / ct2; carG += gg / ct2; carB += bb / ct2;
+            var fr = frames[i]; double rr = 0, gg = 0, bb = 0; int count = 0;
+            for (int y = 0; y < fr.H; y += 8) for (int x = 0; x < fr.W; x += 8) { int fi = (y * fr.W + x) * 3; rr += fr.Rgb[fi]; gg += fr.Rgb[fi + 1]; bb += fr.Rgb[fi + 2]; count++; }
+            meanR += rr / count; meanG += gg / count; meanB += bb / count;
         }
-        int denC = Math.Max(1, b - a); carR /= denC; carG /= denC; carB /= denC;
+        int denC = Math.Max(1, b - a); meanR /= denC; meanG /= denC; meanB /= denC;
         // AWB gains toward neutral grey
-        double y2 = (carR + carG + carB) / 3.0;
+        double grey = (meanR + meanG + meanB) / 3.0;
         // The gains pull each channel toward the grey mean. For example, R/G/B = 120/100/80 gives
-        // y2 = 100 and gains of 0.83, 1.0 and 1.25, each clamped to 0.7..1.5.
+        // grey = 100 and gains of 0.83, 1.0 and 1.25, each clamped to 0.7..1.5.
         rep.AwbGains = new[] {
-                Math.Clamp(y2 / Math.Max(1, carR), 0.7, 1.5),
-                Math.Clamp(y2 / Math.Max(1, carG), 0.7, 1.5),
-                Math.Clamp(y2 / Math.Max(1, carB), 0.7, 1.5) };
+                Math.Clamp(grey / Math.Max(1, meanR), 0.7, 1.5),
+                Math.Clamp(grey / Math.Max(1, meanG), 0.7, 1.5),
+                Math.Clamp(grey / Math.Max(1, meanB), 0.7, 1.5) };
 
         if (diffs.Count > 4)
         {
@@ -278,10 +278,10 @@ public static class FrameAnalysis
             // Autocorrelation at a lag of two samples (1 s at 2 fps), divided by the sample count.
             double num = 0; for (int i = 2; i < bs.Count; i++) num += (bs[i] - mean) * (bs[i - 2] - mean);
             num /= bs.Count;
-            double var_ = bs.Average(v => (v - mean) * (v - mean));
+            double variance = bs.Average(v => (v - mean) * (v - mean));
             // Flicker requires real brightness variance (> 25), a lag-2 correlation above 35% of
             // that variance, and low motion, so that camera movement is not counted.
-            rep.FlickerDetected = var_ > 25 && num > var_ * 0.35 && rep.MotionLevel < 12;
+            rep.FlickerDetected = variance > 25 && num > variance * 0.35 && rep.MotionLevel < 12;
         }
 
         // tags
@@ -371,12 +371,12 @@ public static class FrameAnalysis
                 else { outSum += l; outer++; }
             }
         if (n == 0) return 0;
-        double mean = sum / n, var_ = Math.Max(0, sum2 / n - mean * mean);
+        double mean = sum / n, variance = Math.Max(0, sum2 / n - mean * mean);
         // Scores how much darker the centre is than the surround. A difference of 60 or more gives
         // 1. With no outer samples the surround is taken as 255.
         double tripod = Math.Clamp(((outer == 0 ? 255 : outSum / outer) - mean) / 60.0, 0, 1);
         // A centre standard deviation of 0 gives 1, and 25 or more gives 0.
-        double uniform = Math.Clamp(1 - Math.Sqrt(var_) / 25.0, 0, 1);
+        double uniform = Math.Clamp(1 - Math.Sqrt(variance) / 25.0, 0, 1);
         return Math.Clamp(tripod * 0.6 + uniform * 0.4, 0, 1);
     }
 

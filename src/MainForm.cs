@@ -869,13 +869,13 @@ public sealed class MainForm : Form
             if (!File.Exists(ffmpeg)) return;
             // Without a probe yet, the thumbnail is taken at 30 s.
             double t = q.Probe?.Duration.TotalSeconds ?? 30;
-            var png = await ThumbCache.GetAsync(ffmpeg, q.Input, t, Path.Combine(ToolPaths.AppDataDir, "thumbs"));
+            var jpg = await ThumbCache.GetAsync(ffmpeg, q.Input, t, Path.Combine(ToolPaths.AppDataDir, "thumbs"));
             var key = ThumbCache.Key(q.Input);
             if (!_thumbs.Images.ContainsKey(key))
             {
                 // The image is copied into a new bitmap and the file image disposed, so the cached
-                // PNG is not kept locked.
-                using var img = Image.FromFile(png);
+                // JPG is not kept locked.
+                using var img = Image.FromFile(jpg);
                 _thumbs.Images.Add(key, new Bitmap(img, new Size(120, 68)));
             }
             q.ImageKey = key;
@@ -1391,19 +1391,19 @@ public sealed class MainForm : Form
         public AboutForm(bool autoCheck, UiTheme t, MainForm? owner = null)
         {
             _owner = owner;
-            var asm = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            var ver = asm == null ? "?" : $"{asm.Major}.{asm.Minor}.{asm.Build}";
+            var asmVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            var ver = asmVer == null ? "?" : $"{asmVer.Major}.{asmVer.Minor}.{asmVer.Build}";
             Text = "About Max2Studio"; StartPosition = FormStartPosition.CenterParent; Size = new Size(500, 400);
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             var title = new Label { Text = "MAX2STUDIO", Font = new Font("Segoe UI", 18, FontStyle.Bold), AutoSize = true, Location = new Point(20, 14), Tag = "accent" };
-            var ver2 = new Label { Text = $"v{ver} — GoPro Max 2 → Insta360 Studio 8K", Font = new Font("Segoe UI", 10), Tag = "muted", AutoSize = true, Location = new Point(22, 52) };
+            var subtitle = new Label { Text = $"v{ver} — GoPro Max 2 → Insta360 Studio 8K", Font = new Font("Segoe UI", 10), Tag = "muted", AutoSize = true, Location = new Point(22, 52) };
             var info = new Label { Text = "Converts GoPro Max 2 (.360) video into full 8K equirectangular MP4 files ready to edit in Insta360 Studio.\r\n\r\nAI: RIFE (MIT) · Real-ESRGAN (BSD-3-Clause) · SwinIR (Apache-2.0) · RNNoise (BSD).", Font = new Font("Segoe UI", 9), AutoSize = true, MaximumSize = new Size(440, 0), Location = new Point(22, 82) };
             _updateBtn = new Button { Text = "Check for updates", Width = 170, Height = 36, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Font = new Font("Segoe UI", 9), Location = new Point(22, 170) };
             _updateBtn.FlatAppearance.BorderSize = 0;
             _updateBtn.Click += async (_, _) => await CheckForUpdatesAsync();
             _status = new Label { Font = new Font("Segoe UI", 9, FontStyle.Italic), Tag = "muted", AutoSize = true, MaximumSize = new Size(440, 0), Location = new Point(22, 220) };
             var note = new Label { Text = "Updates download from the Max2Studio update feed and install themselves — the app closes and reopens on the new version.", Font = new Font("Segoe UI", 8), Tag = "muted", AutoSize = true, MaximumSize = new Size(440, 0), Location = new Point(22, 290) };
-            Controls.Add(title); Controls.Add(ver2); Controls.Add(info); Controls.Add(_updateBtn); Controls.Add(_status); Controls.Add(note);
+            Controls.Add(title); Controls.Add(subtitle); Controls.Add(info); Controls.Add(_updateBtn); Controls.Add(_status); Controls.Add(note);
             Themes.Apply(this, t);
             if (autoCheck) Shown += async (_, _) => await CheckForUpdatesAsync();
         }
@@ -1420,8 +1420,8 @@ public sealed class MainForm : Form
             {
                 ((IProgress<string>)progress).Report("Checking for updates…");
                 var m = await Updater.GetLatestAsync(ct);
-                var asm = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                var current = asm == null ? "0" : $"{asm.Major}.{asm.Minor}.{asm.Build}";
+                var asmVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+                var current = asmVer == null ? "0" : $"{asmVer.Major}.{asmVer.Minor}.{asmVer.Build}";
                 if (m == null) { _status.ForeColor = Themes.Dark.Warn; _status.Text = "Couldn't reach the update server. Try again later."; return; }
                 if (!Updater.IsNewer(m.Version, current)) { _status.ForeColor = Themes.Dark.Good; _status.Text = $"✓ You're on the latest version (v{current})."; return; }
                 _owner?.MarkUpdateAvailable(m.Version);
@@ -1573,11 +1573,11 @@ public sealed class MainForm : Form
             // Disk-space guard
             if (_settings.DiskCheck)
             {
-                var (ok0, msg) = BatchOps.CheckDiskSpace(
+                var (diskOk, msg) = BatchOps.CheckDiskSpace(
                     string.IsNullOrWhiteSpace(_txtOutput.Text) ? Path.GetDirectoryName(_queue[0].Input)! : _txtOutput.Text,
                     _queue.Select(q => (q.Input, 0L)));
                 Log(msg);
-                if (!ok0 && MessageBox.Show(this, msg + "\n\nContinue anyway?", "Disk space", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+                if (!diskOk && MessageBox.Show(this, msg + "\n\nContinue anyway?", "Disk space", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             }
 
             using var sleepGuard = _settings.PreventSleep ? new BatchOps.SleepGuard() : null;
@@ -1861,8 +1861,8 @@ public sealed class MainForm : Form
             Title = "Export conversion report"
         };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        var asm = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-        var ver = asm == null ? "?" : $"{asm.Major}.{asm.Minor}.{asm.Build}";
+        var asmVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+        var ver = asmVer == null ? "?" : $"{asmVer.Major}.{asmVer.Minor}.{asmVer.Build}";
         // The file type follows the chosen extension; anything but .csv becomes HTML.
         if (dlg.FileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)) BatchOps.ExportCsv(dlg.FileName, _lastReport);
         else BatchOps.ExportHtml(dlg.FileName, _lastReport, ver);
@@ -1878,8 +1878,8 @@ public sealed class MainForm : Form
         _stThroughput = new ToolStripStatusLabel("");
         _stVersion = new ToolStripStatusLabel("");
         _stUpdate = new ToolStripStatusLabel("");
-        var asm = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-        _stVersion.Text = $"v{asm?.Major}.{asm?.Minor}.{asm?.Build}";
+        var asmVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+        _stVersion.Text = $"v{asmVer?.Major}.{asmVer?.Minor}.{asmVer?.Build}";
         _statusStrip.Items.Add(_stEngine);
         _statusStrip.Items.Add(new ToolStripSeparator());
         _statusStrip.Items.Add(_stModels);

@@ -68,7 +68,7 @@ public static class RestoreEngine
             await outRaw.FlushAsync(ct).ConfigureAwait(false);
         }
 
-        await RifeEngine.PumpedInterpolateAsync(ffmpeg, decArgs, encArgs, Pump, "AI restoration", dst, ct).ConfigureAwait(false);
+        await RifeEngine.PumpFramesAsync(ffmpeg, decArgs, encArgs, Pump, "AI restoration", dst, ct).ConfigureAwait(false);
         progress?.Report(1.0);
     }
 

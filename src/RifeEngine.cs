@@ -268,7 +268,7 @@ public static class RifeEngine
 
         // Progress spans remaining 0.05/1.0: the byte-stream pump reports 0..1 over output frames.
         var pumpProg = new Progress<double>(v => progress?.Report(0.05 + v * 0.95));
-        await PumpedInterpolateAsync(ffmpeg, decArgs, encArgs,
+        await PumpFramesAsync(ffmpeg, decArgs, encArgs,
             (inRaw, outRaw) => InterpolateStreamAsync(session, inRaw, outRaw, w, h, factor, pumpProg, expectedInFrames, ct),
             "Frame interpolation", dstVideo, ct).ConfigureAwait(false);
         log?.Report($"Interpolated {expectedOutFrames} frames ({factor}x).");
@@ -281,7 +281,7 @@ public static class RifeEngine
     /// or RestoreEngine's frame restorer) → encoder stdin, plus both stderrs concurrently.
     /// Orchestration detail kept in one place.
     /// </summary>
-    internal static async Task PumpedInterpolateAsync(
+    internal static async Task PumpFramesAsync(
         string ffmpeg, string decArgs, string encArgs,
         Func<Stream, Stream, Task> pump, string stage,
         string dstVideo, CancellationToken ct)

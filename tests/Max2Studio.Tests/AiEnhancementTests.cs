@@ -71,7 +71,7 @@ public class AiEnhancementTests
         string dst = Path.Combine(dir, "x2.mp4");
         string dec = $"-hide_banner -i \"{Media.Equirect}\" -map 0:v:0 -vf scale=128:64 -f rawvideo -pix_fmt rgb24 -";
         string enc = $"-hide_banner -y -f rawvideo -pix_fmt rgb24 -s 128x64 -r 50 -i - -c:v libx264 -preset ultrafast -pix_fmt yuv420p \"{dst}\"";
-        await RifeEngine.PumpedInterpolateAsync(Media.Ffmpeg, dec, enc,
+        await RifeEngine.PumpFramesAsync(Media.Ffmpeg, dec, enc,
             (i, o) => RifeEngine.InterpolateStreamAsync(lerp, i, o, 128, 64, 2, null, 50, CancellationToken.None),
             "Frame interpolation", dst, CancellationToken.None);
         Assert.Contains("nb_read_frames=99", Media.Run("/usr/bin/ffprobe", $"-v error -count_frames -show_entries stream=nb_read_frames -of default=nw=1 \"{dst}\""));
@@ -82,7 +82,7 @@ public class AiEnhancementTests
     {
         string dst = Path.Combine(Media.NewDir("badenc"), "out.mp4");
         File.WriteAllText(dst, "stale");
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => RifeEngine.PumpedInterpolateAsync(Media.Ffmpeg,
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => RifeEngine.PumpFramesAsync(Media.Ffmpeg,
             $"-hide_banner -i \"{Media.Equirect}\" -f rawvideo -pix_fmt rgb24 -", $"-hide_banner -y -f rawvideo -i - -c:v nosuchcodec \"{dst}\"",
             (i, o) => i.CopyToAsync(Stream.Null), "AI restoration", dst, CancellationToken.None));
         Assert.Contains("encoder failed", ex.Message);
