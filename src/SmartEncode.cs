@@ -14,7 +14,7 @@ public static class SmartEncode
     /// <summary>
     /// Encode three short, format-matched, audio-less samples at each of three well-spaced CRFs, measure the
     /// average SSIM against the source, interpolate between (CRF, dB) points, and solve for the CRF that lands on the
-    /// target dB. Biased by the caller-supplied <paramref name="targetSsimDb"/> (from the SsimMode preset).
+    /// target dB. The target comes from the caller as <paramref name="targetSsimDb"/>.
     /// </summary>
     public static async Task<int> FindCrfForQualityAsync(string ffmpeg, string input, ProbeInfo probe, ConvertOptions opt,
         double targetSsimDb, IProgress<string>? log, CancellationToken ct)
