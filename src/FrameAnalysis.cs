@@ -98,7 +98,7 @@ public static class FrameAnalysis
     public static void ComputeStats(FrameSample f)
     {
         int w = f.W, h = f.H;
-        double sum = 0, sum2 = 0, sharp = 0, cSum = 0, cSum2 = 0, mR = 0, mG = 0, mB = 0, d2rg = 0, d2yb = 0;
+        double sum = 0, sharp = 0, cSum = 0, cSum2 = 0, d2rg = 0, d2yb = 0;
         // Samples every second pixel in each direction. px below assumes even W and H, so 480x240
         // gives 240 * 120 = 28,800 samples.
         for (int y = 0; y < h; y += 2)
@@ -107,8 +107,7 @@ public static class FrameAnalysis
                 int i = (y * w + x) * 3;
                 byte r = f.Rgb[i], g = f.Rgb[i + 1], b = f.Rgb[i + 2];
                 double l = Luma(r, g, b);
-                sum += l; sum2 += l * l;
-                mR += r; mG += g; mB += b;
+                sum += l;
                 double rg = r - g, yb = 0.5 * (r + g) - b;
                 cSum += rg; cSum2 += yb;
                 d2rg += rg * rg; d2yb += yb * yb;
@@ -123,7 +122,6 @@ public static class FrameAnalysis
             }
         double px = (w / 2.0) * (h / 2.0);
         f.Brightness = sum / px;
-        double varL = Math.Max(0, sum2 / px - f.Brightness * f.Brightness);
         f.Sharpness = sharp / px;
         // Hasler-Susstrunk colourfulness metric
         double meanRG = cSum / px, meanYB = cSum2 / px;
@@ -131,11 +129,7 @@ public static class FrameAnalysis
         double sdYB = Math.Sqrt(Math.Max(0, d2yb / px - Math.Pow(meanYB, 2)));
         // Combines the rg/yb spread with 0.3 times the magnitude of their means.
         f.Colorfulness = Math.Sqrt(sdRG * sdRG + sdYB * sdYB) + 0.3 * Math.Sqrt(meanRG * meanRG + meanYB * meanYB);
-        _lastContrast = Math.Sqrt(varL);
-        _lastAvgR = mR / px; _lastAvgG = mG / px; _lastAvgB = mB / px;
     }
-
-    [ThreadStatic] static double _lastContrast, _lastAvgR, _lastAvgG, _lastAvgB;
 
     /// <summary>
     /// Both frames must have the same W, H and buffer length, because a's geometry is used to index
