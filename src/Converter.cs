@@ -228,8 +228,9 @@ public static class Converter
                 parts.Add($"v360=e:e:{yprParams}:interp=cubic");
         }
 
-        // Scaling comes after the projection, so v360 works at full source resolution.
-        parts.Add($"scale={opt.OutWidth}:{opt.OutHeight}:flags=lanczos");
+        // Scaling comes after the projection, so v360 works at full source resolution. setsar=1
+        // keeps the pixels square, as scale would otherwise keep the projection's own shape.
+        parts.Add($"scale={opt.OutWidth}:{opt.OutHeight}:flags=lanczos,setsar=1");
 
         // Auto exposure: light temporal de-flicker
         if (opt.AiAutoExposure)

@@ -44,7 +44,7 @@ public class ConverterTests
         var log = new List<string>();
         await Converter.ConvertAsync(Media.Eac360, out4k, probe, Opts(), new SyncProgress<ConversionProgress>(progress), new SyncProgress<string>(log), CancellationToken.None);
 
-        Assert.Contains("width=3840\nheight=1920", Media.Ffprobe(out4k, "stream=width,height"));
+        Assert.Contains("width=3840\nheight=1920\nsample_aspect_ratio=1:1", Media.Ffprobe(out4k, "stream=width,height,sample_aspect_ratio"));
         Assert.Contains("codec_name=aac", Media.Ffprobe(out4k, "stream=codec_name"));
         Assert.Equal(1.0, progress.Last().Fraction);
         Assert.Contains(log, l => l.StartsWith("Format: GoPro .360 (EAC) → 3840×1920 H.264 CPU CRF 17"));
@@ -168,9 +168,9 @@ public class ConverterTests
     }
 
     [Theory]
-    [InlineData(InputFormat.Eac360, "-vf \"v360=eac:e:yaw=0:pitch=0:roll=0:interp=cubic,scale=3840:1920:flags=lanczos,format=yuv420p\" -map 0:v:0")]
+    [InlineData(InputFormat.Eac360, "-vf \"v360=eac:e:yaw=0:pitch=0:roll=0:interp=cubic,scale=3840:1920:flags=lanczos,setsar=1,format=yuv420p\" -map 0:v:0")]
     [InlineData(InputFormat.DualFisheye, "-filter_complex \"[0:v:0]v360=dfisheye:e:ih_fov=190:iv_fov=190:")]
-    [InlineData(InputFormat.EquirectPassthrough, "-vf \"scale=3840:1920:flags=lanczos,format=yuv420p\" -map 0:v:0")]
+    [InlineData(InputFormat.EquirectPassthrough, "-vf \"scale=3840:1920:flags=lanczos,setsar=1,format=yuv420p\" -map 0:v:0")]
     public void EachFormatGetsItsReprojection(InputFormat format, string expected) =>
         Assert.Contains(expected, Args(Opts(o => o.Format = format)));
 
