@@ -1466,10 +1466,10 @@ public sealed class MainForm : Form
                 if (IsDisposed) return;
                 BeginInvoke(new Action(() =>
                 {
-                    // Outputs written beside their sources, their parts and AI temp files are the
-                    // program's own and are never queued.
-                    bool Own(string name) => _queue.Any(q => q.Output != "" &&
-                        (name.StartsWith(Path.GetFileName(q.Output), StringComparison.OrdinalIgnoreCase) ||
+                    // Outputs written beside their sources, their parts, highlight clips and AI temp
+                    // files are the program's own and are never queued.
+                    bool Own(string name) => _queue.Any(q => name.StartsWith(Path.GetFileNameWithoutExtension(q.Input) + "_highlight", StringComparison.OrdinalIgnoreCase) ||
+                        q.Output != "" && (name.StartsWith(Path.GetFileName(q.Output), StringComparison.OrdinalIgnoreCase) ||
                          name.StartsWith(Path.GetFileNameWithoutExtension(q.Output) + "_part", StringComparison.OrdinalIgnoreCase)));
                     var fresh = files.Where(f => !Own(Path.GetFileName(f))).ToList();
                     if (fresh.Count == 0) return;

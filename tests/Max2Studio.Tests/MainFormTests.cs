@@ -325,10 +325,12 @@ public class MainFormTests
         Assert.True(Media.Field<bool>(form, "_converting"));
         Media.Call(form, "TogglePause");
         Until(() => queue.Count == 3 && queue.Cast<object>().All(q => ((string)Get(q, "Status")!).StartsWith("Done")) && !Media.Field<bool>(form, "_converting"), 120);
+        // a highlight clip written into the watch folder is the program's own
+        File.Copy(Media.Equirect, Path.Combine(dir, "w1_highlight1.mp4"));
         var settle = DateTime.Now.AddSeconds(5);
         Until(() => DateTime.Now > settle, 10);
         Assert.Equal(3, queue.Count);
-        Assert.Equal(new[] { "w1.mp4", "w1_4K_360.mp4", "w2.mp4", "w2_4K_360.mp4", "w3.mp4", "w3_4K_360.mp4" },
+        Assert.Equal(new[] { "w1.mp4", "w1_4K_360.mp4", "w1_highlight1.mp4", "w2.mp4", "w2_4K_360.mp4", "w3.mp4", "w3_4K_360.mp4" },
             Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
         form.Close();
     }
