@@ -139,8 +139,8 @@ public static class SmartEncode
     // ── Compression/quality tradeoff: predicted output size before encoding ────
 
     /// <summary>
-    /// Rough predicted output size in bytes, derived from encoding 8 seconds near the middle of the video with the
-    /// real encoder settings (same sample methodology as the SSIM probe). Predicted = sample-bytes / 8 × duration × 1.1 headroom.
+    /// Rough predicted output size in bytes, derived from encoding up to 8 seconds near the middle of the video with the
+    /// real encoder settings (same sample methodology as the SSIM probe). Predicted = sample-bytes / sample-seconds × duration × 1.1 headroom.
     /// </summary>
     public static async Task<long> PredictOutputBytesAsync(string ffmpeg, string input, ProbeInfo probe, ConvertOptions opt, CancellationToken ct)
     {
@@ -159,10 +159,13 @@ public static class SmartEncode
             args = args.Replace("-map 0:a? ", "").Replace("-c:a aac -b:a 192k ", "-an ");
             await RunFfmpegAsync(ffmpeg, args, ct);
             long sampleBytes = new FileInfo(tmp).Length;
+            // A clip shorter than 8 s ends the sample early, so the sample lasts only what is left
+            // after its start.
+            double sampleSec = Math.Min(8.0, probe.Duration.TotalSeconds - st);
             // This uses the real duration, not the clamped one. For example, a 2,000,000-byte
             // sample of a 600 s video gives 250,000 × 600 × 1.1 = 165,000,000 bytes. Any failure
             // but a cancel returns 0.
-            return (long)(sampleBytes / 8.0 * probe.Duration.TotalSeconds * 1.1);
+            return sampleSec > 0 ? (long)(sampleBytes / sampleSec * probe.Duration.TotalSeconds * 1.1) : 0;
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { return 0; }
         finally { try { File.Delete(tmp); } catch { } }

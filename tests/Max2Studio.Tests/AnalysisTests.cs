@@ -55,7 +55,11 @@ public class AnalysisTests
         int crf = await SmartEncode.FindCrfForQualityAsync(Media.Ffmpeg, Media.Equirect, probe, opts, 17.0, new SyncProgress<string>(log), CancellationToken.None);
         Assert.InRange(crf, 14, 26);
         Assert.Equal(3, log.Count(l => l.StartsWith("  smart CRF probe: CRF ")));
-        Assert.InRange(await SmartEncode.PredictOutputBytesAsync(Media.Ffmpeg, Media.Equirect, probe, opts, CancellationToken.None), 1, 50_000_000);
+        // the 2 s clip is sampled whole, so the prediction is near the real output's size
+        double predicted = await SmartEncode.PredictOutputBytesAsync(Media.Ffmpeg, Media.Equirect, probe, opts, CancellationToken.None);
+        string real = Path.Combine(Media.NewDir("predict"), "p.mp4");
+        await Converter.ConvertAsync(Media.Equirect, real, probe, opts, new SyncProgress<ConversionProgress>(new()), new SyncProgress<string>(new()), CancellationToken.None);
+        Assert.InRange(predicted / new FileInfo(real).Length, 0.8, 1.5);
     }
 
     [Fact]
